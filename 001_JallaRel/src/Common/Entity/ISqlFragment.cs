@@ -1,0 +1,10 @@
+namespace JallaRel.Common.Entity
+{
+	internal interface ISqlFragment
+	{
+		/// <summary>
+		/// Each fragment is emitted by passing it the writer and the translator.
+		/// </summary>
+		void Bind(IndentedSqlWriter writer, CommandTreeTranslator translator);
+	}
+}

@@ -1,0 +1,369 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Collections;
+using System.Data.Entity;
+using System.Data.Common;
+using System.Data;
+using System.Runtime.InteropServices;
+using System.Data.Metadata.Edm;
+using JallaRel.Common.Entity;
+
+namespace JallaRel.PostgreSql.Entity
+{
+	internal class PgSqlTreeTranslator : CommandTreeTranslator
+	{
+		private class PgSqlCommandResult : CommandTreeTranslator.EntityCommandBase, ICloneable
+		{
+			private class TypedDataReader : CommandTreeTranslator.EntityCommandBase.EntityDataReader
+			{
+				public TypedDataReader(DbDataReader reader, List<string> typeNames, List<Type> clrTypes)
+					: base(reader, typeNames, clrTypes)
+				{
+				}
+
+				/// <summary>
+				/// Null comes first because typed getters throw on DBNull. A name in b wins over
+				/// the type in c; unknown names fall through.
+				/// </summary>
+				protected override object ReadValue(int ordinal)
+				{
+					if (cu.IsDBNull(ordinal))
+					{
+						return DBNull.Value;
+					}
+					Type fieldType = cu.GetFieldType(ordinal);
+					if (b != null && ordinal < b.Count)
+					{
+						switch (b[ordinal].ToLowerInvariant())
+						{
+						case "int16":
+							return cu.GetInt16(ordinal);
+						case "int32":
+							return cu.GetInt32(ordinal);
+						case "int64":
+							return cu.GetInt64(ordinal);
+						case "decimal":
+							return cu.GetDecimal(ordinal);
+						case "single":
+							return cu.GetFloat(ordinal);
+						case "double":
+							return cu.GetDouble(ordinal);
+						case "string":
+							return cu.GetString(ordinal);
+						case "time":
+							// Unboxing throws unless the provider returns a TimeSpan for this
+							// column.
+							return (TimeSpan)cu.GetValue(ordinal);
+						case "datetime":
+							return cu.GetDateTime(ordinal);
+						case "boolean":
+							return cu.GetBoolean(ordinal);
+						case "guid":
+							return cu.GetGuid(ordinal);
+						case "binary":
+							return cu.GetValue(ordinal);
+						}
+					}
+					if (c != null && ordinal < c.Count)
+					{
+						Type type = c[ordinal];
+						// Only mismatched types are converted; otherwise GetValue is returned.
+						if (fieldType != type)
+						{
+							if (type == typeof(string) && fieldType == typeof(BitArray))
+							{
+								return cu.GetString(ordinal);
+							}
+							if (type == typeof(DateTime) && fieldType == typeof(TimeSpan))
+							{
+								return cu.GetDateTime(ordinal);
+							}
+							if (type == typeof(string) && fieldType == typeof(TimeSpan))
+							{
+								return cu.GetString(ordinal);
+							}
+							if (type == typeof(Guid))
+							{
+								return cu.GetGuid(ordinal);
+							}
+						}
+					}
+					return cu.GetValue(ordinal);
+				}
+			}
+
+			/// <summary>
+			/// cp is static: table names one command collects are matched by a later
+			/// ReadFunctionParameters.
+			/// </summary>
+			static PgSqlCommandResult()
+			{
+				cp = new List<string>();
+			}
+
+			public PgSqlCommandResult(DbCommand command, List<string> typeNames, List<Type> clrTypes)
+				: base(command, typeNames, clrTypes)
+			{
+				cn = new List<string>();
+				co = false;
+			}
+
+			public PgSqlCommandResult(DbCommand command, List<string> typeNames, List<Type> clrTypes, List<string> cursorParameterNames, bool fetchCursor)
+				: base(command, typeNames, clrTypes)
+			{
+				cn = cursorParameterNames;
+				co = fetchCursor;
+			}
+
+			private void SortTables()
+			{
+				a("ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC", " order by 3, 4 ", "ListTables failed");
+			}
+
+			private void SortViews()
+			{
+				a("ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC", " order by 3, 4 ", "ListViews failed");
+			}
+
+			private void SortFunctions()
+			{
+				if (MetaDataRegistry.ContainsAllItems(CommandText, MetaDataRegistry.RoutineSchemaNames))
+				{
+					a("ORDER BY \"Project3\".\"C3\" ASC, \"Project3\".\"C2\" ASC", " order by 3, 4 ", "ListFunctions failed");
+				}
+			}
+
+			private DbDataReader ReadTables()
+			{
+				if (!MetaDataRegistry.ContainsAllItems(CommandText, MetaDataRegistry.TableSchemaNames))
+				{
+					return null;
+				}
+				PgSqlDataTable pgSqlDataTable = new PgSqlDataTable((PgSqlCommand)cr, (PgSqlConnection)Connection);
+				pgSqlDataTable.FetchAll = true;
+				pgSqlDataTable.Open();
+				cp.Clear();
+				foreach (DataRow row in pgSqlDataTable.Rows)
+				{
+					// Keys look like db.public.orders and are compared verbatim with result type
+					// names.
+					string text = $"{row["CatalogName"]}.{row["SchemaName"]}.{row["Name"]}";
+					if (!cp.Contains(text))
+					{
+						cp.Add(text);
+					}
+				}
+				return new DataTableReader(pgSqlDataTable);
+			}
+
+			private DbDataReader ReadFunctionParameters()
+			{
+				if (!MetaDataRegistry.ContainsAllItems(CommandText, MetaDataRegistry.RoutineParameterSchemaNames))
+				{
+					return null;
+				}
+				PgSqlDataTable pgSqlDataTable = new PgSqlDataTable((PgSqlCommand)cr, (PgSqlConnection)Connection);
+				pgSqlDataTable.FetchAll = true;
+				pgSqlDataTable.Open();
+				PgSqlDataTable resultTable = (PgSqlDataTable)pgSqlDataTable.Clone();
+				bool groupClosed = true;
+				string lastSchema = "";
+				string lastName = "";
+				bool recordClosed = true;
+				foreach (DataRow row in pgSqlDataTable.Rows)
+				{
+					DataRow dataRow = resultTable.NewRow();
+					dataRow.ItemArray = row.ItemArray;
+					int schemaColumn = 1;
+					int nameColumn = 2;
+					int typeColumn = 3;
+					int resultColumn = 5;
+					int parameterNameColumn = 8;
+					int parameterTypeColumn = 9;
+					int directionColumn = 10;
+					// Columns are read by fixed position, so the query's column order is binding.
+					bool isResult = (bool)dataRow[resultColumn];
+					string typeName = (dataRow.IsNull(typeColumn) ? string.Empty : ((string)dataRow[typeColumn]));
+					bool hasParameter = !dataRow.IsNull(parameterNameColumn) && (string)dataRow[parameterNameColumn] != string.Empty;
+					if (hasParameter)
+					{
+						_ = (string)dataRow[parameterTypeColumn];
+					}
+					string direction = (hasParameter ? ((string)dataRow[directionColumn]) : string.Empty);
+					string schema = (string)dataRow[schemaColumn];
+					string name = (string)dataRow[nameColumn];
+					bool addRow = false;
+					// Grouping compares each row only with the previous one, so a routine's rows
+					// must arrive adjacent.
+					if (!groupClosed)
+					{
+						if (lastSchema == schema && lastName == name)
+						{
+							dataRow[resultColumn] = false;
+							dataRow[typeColumn] = DBNull.Value;
+						}
+						else
+						{
+							groupClosed = true;
+						}
+					}
+					if (!recordClosed)
+					{
+						if (lastSchema == schema && lastName == name)
+						{
+							continue;
+						}
+						recordClosed = true;
+					}
+					// Routines returning refcursor, record or a known table get an extra row named
+					// result; a row that also carries a parameter is split, the original keeping
+					// the parameter with result flag and type cleared.
+					if (groupClosed && isResult && (typeName == "refcursor" || typeName == "record" || cp.Contains(typeName)))
+					{
+						DataRow resultRow = dataRow;
+						if (hasParameter)
+						{
+							groupClosed = false;
+							addRow = true;
+							lastSchema = (string)dataRow[schemaColumn];
+							lastName = (string)dataRow[nameColumn];
+							resultRow = resultTable.NewRow();
+							resultRow.ItemArray = dataRow.ItemArray;
+							dataRow[resultColumn] = false;
+							dataRow[typeColumn] = DBNull.Value;
+						}
+						resultRow[parameterNameColumn] = "result";
+						resultRow[parameterTypeColumn] = ((typeName == "refcursor") ? "returning refcursor" : "returning record");
+						resultRow[directionColumn] = "IN";
+						resultRow[resultColumn] = false;
+						resultRow[typeColumn] = DBNull.Value;
+						resultTable.Rows.Add(resultRow);
+						// For record routine f(a IN, b OUT): result and a are kept, b skipped; an
+						// OUT first parameter is dropped too.
+						if (typeName == "record")
+						{
+							if (direction == "OUT")
+							{
+								addRow = false;
+							}
+							recordClosed = false;
+						}
+					}
+					else
+					{
+						addRow = true;
+					}
+					if (addRow)
+					{
+						resultTable.Rows.Add(dataRow);
+						addRow = false;
+					}
+				}
+				// Table-typed results are recognised only after a tables query has filled cp.
+				cp.Clear();
+				return new DataTableReader(resultTable);
+			}
+
+			protected override CommandTreeTranslator.EntityCommandBase.EntityDataReader CreateDataReader(CommandBehavior behavior)
+			{
+				// Marker count picks the handling: one with the table or view name sorts, two
+				// sorts functions, eight reads tables, six reads function parameters.
+				int num = MetaDataRegistry.CountMarkerOccurrences(CommandText);
+				DbDataReader dbDataReader = null;
+				if (num > 0)
+				{
+					cq = new PostgreSqlProviderManifest((PgSqlConnection)Connection, !CommandText.Contains("{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}"));
+					if (num == 1 && CommandText.Contains(MetaDataRegistry.TablesSchemaName))
+					{
+						SortTables();
+					}
+					if (num == 1 && CommandText.Contains(MetaDataRegistry.ViewsSchemaName))
+					{
+						SortViews();
+					}
+					if (num == 2)
+					{
+						SortFunctions();
+					}
+					if (num == 8)
+					{
+						dbDataReader = ReadTables();
+					}
+					if (num == 6)
+					{
+						dbDataReader = ReadFunctionParameters();
+					}
+					if (CommandText.Contains("{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}"))
+					{
+						CheckReturningSupport(Connection);
+					}
+				}
+				if (cr.Parameters.Count > 0)
+				{
+					PrepareCursorCommand();
+				}
+				// A reader built from a fetched table replaces executing the command; null means
+				// execute normally.
+				return new TypedDataReader((dbDataReader != null) ? dbDataReader : cr.ExecuteReader(behavior), cs, ct);
+			}
+
+			private void PrepareCursorCommand()
+			{
+				// Iterating backwards keeps indexes valid while removing.
+				for (int num = cr.Parameters.Count - 1; num >= 0; num--)
+				{
+					PgSqlParameter pgSqlParameter = (PgSqlParameter)cr.Parameters[num];
+					if (pgSqlParameter.PgSqlType == (PgSqlType)1 && cn.Contains(pgSqlParameter.ParameterName))
+					{
+						cr.Parameters.Remove(pgSqlParameter);
+					}
+				}
+				if (!co)
+				{
+					return;
+				}
+				// PostgreSQL closes cursors at transaction end, so the transaction must be open
+				// before the call that returns the cursor name.
+				IDbConnection connection = cr.Connection;
+				connection.BeginTransaction();
+				object obj = cr.ExecuteScalar();
+				// A non-empty string result is taken as the cursor name and the command is
+				// rewritten to fetch all its rows; anything else throws.
+				if (obj is string && !string.IsNullOrEmpty((string)obj))
+				{
+					cr.Parameters.Clear();
+					cr.CommandType = CommandType.Text;
+					cr.CommandText = $"FETCH ALL IN \"{(string)obj}\";";
+					return;
+				}
+				throw new InvalidOperationException("Can't fetch unknown refcursor");
+			}
+
+			private void CheckReturningSupport(DbConnection connection)
+			{
+				if (!cq.IsVersion82OrLater())
+				{
+					throw new NotSupportedException("Refreshing rows is supported in PostgreSQL Server version 8.2 or higher");
+				}
+			}
+
+			public override object Clone()
+			{
+				// Returns null when the command cannot be cloned; the copy shares the cursor name
+				// list.
+				if (cr is ICloneable { } cloneable)
+				{
+					return new PgSqlCommandResult((DbCommand)cloneable.Clone(), cs, ct, cn, co);
+				}
+				return null;
+			}
+
+			object ICloneable.Clone()
+			{
+				return
+					this.Clone();
+			}
+		}
+	}
+}
