@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Data.Common;
-using System.Data.Metadata.Edm;
-using System.Data.Common.CommandTrees;
+using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data;
 using JallaRel.Common;
 

@@ -5,6 +5,6 @@ namespace JallaRel.Common.Entity
 		/// <summary>
 		/// Each fragment is emitted by passing it the writer and the translator.
 		/// </summary>
-		void Bind(IndentedSqlWriter writer, CommandTreeTranslator translator);
+		void Render(IndentedSqlWriter writer, CommandTreeTranslator translator);
 	}
 }

@@ -1,7 +1,7 @@
 using System.Data.Common;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 
-using System.Data.Common.CommandTrees;
+using System.Data.Entity.Core.Common.CommandTrees;
 using JallaRel.Common;
 
 namespace JallaRel.Common.Entity

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.CodeDom.Compiler;
 using System.Data.SqlTypes;
 using System.Data.Common;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Globalization;
 
 namespace JallaRel.Common.Entity

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Data.Common.CommandTrees;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.Common.CommandTrees;
+using System.Data.Entity.Core.Metadata.Edm;
 using JallaRel.Common.Entity;
 
 namespace JallaRel.PostgreSql.Entity
@@ -13,7 +14,7 @@ namespace JallaRel.PostgreSql.Entity
     /// </summary>
     internal sealed class PgSqlEntityProviderServices : DbProviderServices
     {
-        internal static readonly PgSqlEntityProviderServices Instance = new PgSqlEntityProviderServices();
+        public static readonly PgSqlEntityProviderServices Instance = new PgSqlEntityProviderServices();
 
         #region Private methods
 

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Data.Common;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Xml;
 using JallaRel.Common.Entity;
 

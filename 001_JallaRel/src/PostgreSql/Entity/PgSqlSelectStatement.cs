@@ -1,5 +1,5 @@
 using System.CodeDom.Compiler;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Diagnostics.CodeAnalysis;
 using JallaRel.Common.Entity;
 

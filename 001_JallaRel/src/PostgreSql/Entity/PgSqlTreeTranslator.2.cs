@@ -6,12 +6,12 @@ using System.Data.Entity;
 using System.Data.Common;
 using System.Data;
 using System.Runtime.InteropServices;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using JallaRel.Common.Entity;
 
 namespace JallaRel.PostgreSql.Entity
 {
-	internal class PgSqlTreeTranslator : CommandTreeTranslator
+	internal partial class PgSqlTreeTranslator : CommandTreeTranslator
 	{
 		private class PgSqlCommandResult : CommandTreeTranslator.EntityCommandBase, ICloneable
 		{
@@ -92,6 +92,8 @@ namespace JallaRel.PostgreSql.Entity
 					return cu.GetValue(ordinal);
 				}
 			}
+
+			private PostgreSqlProviderManifest cq;
 
 			/// <summary>
 			/// cp is static: table names one command collects are matched by a later
@@ -342,7 +344,7 @@ namespace JallaRel.PostgreSql.Entity
 
 			private void CheckReturningSupport(DbConnection connection)
 			{
-				if (!cq.IsVersion82OrLater())
+				if (!cq.IsVersion82OrLater)
 				{
 					throw new NotSupportedException("Refreshing rows is supported in PostgreSQL Server version 8.2 or higher");
 				}

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Data;
 using System.Globalization;
-using System.Data.Common.CommandTrees;
+using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Common;
+using System.Data.Entity.Core.Common;
 
 using JallaRel.Common.Entity;
 using JallaRel.Common;

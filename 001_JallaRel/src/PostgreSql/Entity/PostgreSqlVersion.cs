@@ -1,6 +1,6 @@
 using System.Data.Entity;
 using System.Data.Common;
-using System.Data.Metadata.Edm;
+using System.Data.Entity.Core.Metadata.Edm;
 using JallaRel.Common.Entity;
 
 namespace JallaRel.PostgreSql.Entity

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Data.Entity.Core.Common;
+using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Mapping;
+using System.Data.Entity.Core.Metadata.Edm;
+using JallaRel.Common.Entity;
+using JallaRel.PostgreSql;
+using Xunit;
+
+namespace JallaRel.Tests
+{
+    public class SchemaInformationTests
+    {
+        // The model generator's queries over Entity Framework's SchemaInformation model.
+        const string Tables = "SELECT t.CatalogName, t.SchemaName, t.Name FROM SchemaInformation.Tables AS t ORDER BY t.Name, t.SchemaName";
+        const string Routines = "SELECT sp.CatalogName, sp.SchemaName, sp.Name FROM ((SELECT f.CatalogName AS CatalogName, f.SchemaName AS SchemaName, f.Name AS Name FROM OfType(SchemaInformation.Functions, Store.ScalarFunction) AS f)"
+            + " UNION ALL (SELECT p.CatalogName AS CatalogName, p.SchemaName AS SchemaName, p.Name AS Name FROM SchemaInformation.Procedures AS p)) AS sp ORDER BY sp.Name, sp.SchemaName";
+        const string TableDetails = "SELECT t.CatalogName, t.SchemaName, t.Name, t.ColumnName, t.Ordinal, t.IsNullable, t.TypeName, t.MaxLength, t.Precision, t.DateTimePrecision, t.Scale, t.IsIdentity, t.IsStoreGenerated,"
+            + " CASE WHEN pk.IsPrimaryKey IS NULL THEN false ELSE pk.IsPrimaryKey END AS IsPrimaryKey FROM (SELECT t.CatalogName, t.SchemaName, t.Name, c.Id AS ColumnId, c.Name AS ColumnName, c.Ordinal, c.IsNullable,"
+            + " c.ColumnType.TypeName AS TypeName, c.ColumnType.MaxLength AS MaxLength, c.ColumnType.Precision AS Precision, c.ColumnType.DateTimePrecision AS DateTimePrecision, c.ColumnType.Scale AS Scale, c.IsIdentity, c.IsStoreGenerated"
+            + " FROM SchemaInformation.Tables AS t CROSS APPLY t.Columns AS c) AS t LEFT OUTER JOIN (SELECT true AS IsPrimaryKey, pkc.Id FROM OfType(SchemaInformation.TableConstraints, Store.PrimaryKeyConstraint) AS pk"
+            + " CROSS APPLY pk.Columns AS pkc) AS pk ON t.ColumnId = pk.Id WHERE t.SchemaName LIKE @s";
+        const string FunctionDetails = "SELECT sp.SchemaName, sp.Name, sp.ReturnTypeName, sp.IsAggregate, sp.IsComposable, sp.IsBuiltIn, sp.IsNiladic, sp.ParameterName, sp.ParameterType, sp.Mode FROM ("
+            + "(SELECT r.CatalogName AS CatalogName, r.SchemaName AS SchemaName, r.Name AS Name, r.ReturnType.TypeName AS ReturnTypeName, r.IsAggregate AS IsAggregate, true AS IsComposable, r.IsBuiltIn AS IsBuiltIn, r.IsNiladic AS IsNiladic,"
+            + " p.Name AS ParameterName, p.ParameterType.TypeName AS ParameterType, p.Mode AS Mode, p.Ordinal AS Ordinal FROM OfType(SchemaInformation.Functions, Store.ScalarFunction) AS r OUTER APPLY r.Parameters AS p)"
+            + " UNION ALL (SELECT r.CatalogName AS CatalogName, r.SchemaName AS SchemaName, r.Name AS Name, CAST(NULL AS String) AS ReturnTypeName, false AS IsAggregate, false AS IsComposable, false AS IsBuiltIn, false AS IsNiladic,"
+            + " p.Name AS ParameterName, p.ParameterType.TypeName AS ParameterType, p.Mode AS Mode, p.Ordinal AS Ordinal FROM SchemaInformation.Procedures AS r OUTER APPLY r.Parameters AS p)) AS sp"
+            + " WHERE sp.SchemaName LIKE @s ORDER BY sp.SchemaName, sp.Name, sp.Ordinal";
+
+        static EntityConnection Connect(DbConnection store)
+        {
+            var services = DbProviderServices.GetProviderServices(store);
+            var manifest = services.GetProviderManifest(services.GetProviderManifestToken(store));
+            var csdl = new EdmItemCollection(new[] { manifest.GetInformation(DbProviderManifest.ConceptualSchemaDefinition) });
+            var ssdl = new StoreItemCollection(new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaDefinition) });
+            var msl = new StorageMappingItemCollection(csdl, ssdl, new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaMapping) });
+            return new EntityConnection(new MetadataWorkspace(() => csdl, () => ssdl, () => msl), store);
+        }
+
+        static List<string> Run(EntityConnection connection, string esql, Func<DbDataReader, string> row)
+        {
+            var result = new List<string>();
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = esql;
+                command.Parameters.AddWithValue("s", "si_test");
+                using (var reader = command.ExecuteReader(System.Data.CommandBehavior.SequentialAccess))
+                    while (reader.Read())
+                        result.Add(row(reader));
+            }
+            return result;
+        }
+
+        [Fact]
+        public void ModelGeneratorListsTablesColumnsAndFunctions()
+        {
+            string cs = Environment.GetEnvironmentVariable("JALLAREL_CONNECTION") ?? throw new InvalidOperationException("JALLAREL_CONNECTION is not set");
+            using (var store = new PgSqlConnection(cs))
+            {
+                store.Open();
+                var setup = store.CreateCommand();
+                setup.CommandText = "DROP SCHEMA IF EXISTS si_test CASCADE; CREATE SCHEMA si_test;"
+                    + " CREATE TABLE si_test.orders (id serial PRIMARY KEY, customer varchar(40) NOT NULL, amount numeric(10,2));"
+                    + " CREATE TABLE si_test.lines (order_id int NOT NULL, line_no smallint NOT NULL, note text, PRIMARY KEY (order_id, line_no));"
+                    + " CREATE VIEW si_test.big_orders AS SELECT id, customer FROM si_test.orders WHERE amount > 100;"
+                    + " CREATE FUNCTION si_test.add_one(x int) RETURNS int AS 'SELECT x + 1' LANGUAGE sql;"
+                    + " CREATE FUNCTION si_test.open_orders(n int) RETURNS refcursor AS 'DECLARE c refcursor; BEGIN OPEN c FOR SELECT * FROM si_test.orders LIMIT n; RETURN c; END' LANGUAGE plpgsql;"
+                    + " CREATE FUNCTION si_test.all_orders() RETURNS SETOF si_test.orders AS 'SELECT * FROM si_test.orders' LANGUAGE sql;";
+                setup.ExecuteNonQuery();
+                store.Close();
+
+                using (var connection = Connect(store))
+                {
+                    connection.Open();
+                    var tables = Run(connection, Tables, r => r.GetString(1) + "." + r.GetString(2)).FindAll(t => t.StartsWith("si_test."));
+                    Assert.Equal(new[] { "si_test.lines", "si_test.orders" }, tables);
+
+                    var columns = Run(connection, TableDetails, r => $"{r["Name"]}.{r["ColumnName"]} {r["TypeName"]} null={r["IsNullable"]} pk={r["IsPrimaryKey"]}");
+                    columns.Sort(StringComparer.Ordinal);
+                    Assert.Equal(new[] {
+                        "lines.line_no smallint null=False pk=True", "lines.note text null=True pk=False", "lines.order_id int null=False pk=True",
+                        "orders.amount numeric null=True pk=False", "orders.customer varchar null=False pk=False", "orders.id int null=False pk=True" }, columns);
+
+                    var parameters = Run(connection, FunctionDetails, r => $"{r["Name"]} {r["ReturnTypeName"]} {r["ParameterName"]} {r["ParameterType"]} {r["Mode"]}");
+                    Assert.Equal(new[] {
+                        "add_one int x int IN", "all_orders  result returning record IN",
+                        "open_orders  result returning refcursor IN", "open_orders  n int IN" }, parameters);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData(Tables, 1, "ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC")]
+        [InlineData(Routines, 2, "ORDER BY \"Project3\".\"C3\" ASC, \"Project3\".\"C2\" ASC")]
+        [InlineData(TableDetails, 8, "")]
+        [InlineData(FunctionDetails, 6, "")]
+        public void GeneratorQueriesCarryTheMarkersTheCommandResultCounts(string esql, int markers, string orderBy)
+        {
+            using (var connection = Connect(new PgSqlConnection()))
+            {
+                var command = connection.CreateCommand();
+                command.CommandText = esql;
+                command.Parameters.AddWithValue("s", "x");
+                string sql = command.ToTraceString();
+                Assert.Equal(markers, MetaDataRegistry.CountMarkerOccurrences(sql));
+                Assert.Contains(orderBy, sql);
+                Assert.True(markers == 1 ? sql.Contains(MetaDataRegistry.TablesSchemaName)
+                    : MetaDataRegistry.ContainsAllItems(sql, markers == 2 ? MetaDataRegistry.RoutineSchemaNames
+                        : markers == 8 ? MetaDataRegistry.TableSchemaNames : MetaDataRegistry.RoutineParameterSchemaNames));
+            }
+        }
+    }
+}
