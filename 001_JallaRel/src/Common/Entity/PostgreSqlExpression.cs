@@ -52,23 +52,16 @@ namespace JallaRel.PostgreSql.Entity
 
 		public void Render(IndentedSqlWriter writer, CommandTreeTranslator context)
 		{
-			bool hasSection = false;
-
 			if (_limit != null)
 			{
 				// LIMIT is written before OFFSET; a limit of 10 and offset of 20 gives " LIMIT 10
 				// OFFSET 20 ".
 				writer.Write(" LIMIT ");
 				_limit.Render(writer, context);
-				hasSection = true;
 			}
 			if (_skip != null)
 			{
-				if (hasSection)
-				{
-					writer.Write(" ");
-				}
-				writer.Write("OFFSET ");
+				writer.Write(" OFFSET ");
 				_skip.Render(writer, context);
 			}
 			writer.Write(" ");

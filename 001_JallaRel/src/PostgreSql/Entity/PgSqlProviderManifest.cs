@@ -412,6 +412,20 @@ namespace JallaRel.PostgreSql.Entity
 			return base.GetStoreFunctions();
 		}
 
+		/// <summary>
+		///   LINQ's Contains, StartsWith and EndsWith become LIKE with '~' escaping the pattern.
+		/// </summary>
+		public override bool SupportsEscapingLikeArgument(out char escapeCharacter)
+		{
+			escapeCharacter = '~';
+			return true;
+		}
+
+		public override string EscapeLikeArgument(string argument)
+		{
+			return argument.Replace("~", "~~").Replace("%", "~%").Replace("_", "~_");
+		}
+
 		private XmlReader GetStoreSchemaDefinition()
 		{
 			// This resource name also has to match an embedded resource; the same holds for the

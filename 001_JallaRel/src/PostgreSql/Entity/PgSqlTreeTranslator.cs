@@ -402,6 +402,8 @@ namespace JallaRel.PostgreSql.Entity
                     out limittedInput);
             }
 
+            AddSortKeys(input, expression.Input.VariableName, limittedInput, expression.SortOrder);
+
             LimitOffsetClause offset;
 
             // An existing clause keeps its limit and only the offset changes. The first
