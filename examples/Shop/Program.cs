@@ -37,7 +37,7 @@ namespace Shop
     {
         public static ObjectContext OpenContext(string storeConnection)
         {
-            string model = Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "Model", "Shop.");
+            string model = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Model", "Shop.");
             EntityConnectionStringBuilder builder = new EntityConnectionStringBuilder();
             builder.Provider = "JallaRel.PostgreSql";
             builder.ProviderConnectionString = storeConnection;

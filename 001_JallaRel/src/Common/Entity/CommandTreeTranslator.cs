@@ -419,9 +419,14 @@ namespace JallaRel.Common.Entity
 		public override ISqlFragment Visit(DbNewInstanceExpression expression)
 		{
 			RowType row = expression.ResultType.EdmType as RowType;
-			if (row == null)
-				throw new NotSupportedException();
 			SqlTextBlock sql = new SqlTextBlock();
+			if (row == null)
+			{
+				// A collection constructor: one single-row select for each element.
+				for (int i = 0; i < expression.Arguments.Count; i++)
+					sql.Add(Text(i == 0 ? "SELECT " : " UNION ALL SELECT ", expression.Arguments[i].Accept(this), expression.Arguments[i] is DbNewInstanceExpression ? "" : " AS " + QuoteIdentifier("X")));
+				return sql;
+			}
 			for (int i = 0; i < expression.Arguments.Count; i++)
 			{
 				sql.Add(i == 0 ? "" : ", ");
