@@ -33,13 +33,15 @@ namespace JallaRel.Tests
             }
         }
 
-        internal static object Execute(string sql)
+        internal static object Execute(string sql, params object[] values)
         {
             using (PgSqlConnection connection = new PgSqlConnection(Connection))
             {
                 connection.Open();
                 PgSqlCommand command = (PgSqlCommand)connection.CreateCommand();
                 command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.Add(new PgSqlParameter("p" + i, values[i]) { DbType = System.Data.DbType.Int32 });
                 return command.ExecuteScalar();
             }
         }
