@@ -579,8 +579,9 @@ namespace JallaRel.Common.Entity
 				if (select.GetSelectList().IsEmpty())
 				{
 					List<AliasSymbol> columns = AddDefaultColumns(select);
-					CompositeAlias oldJoin = select.GetDefaultColumns()[0] as CompositeAlias;
-					if (IsJoin(input.Expression.ExpressionKind) || oldJoin != null)
+					bool isJoin = IsJoin(input.Expression.ExpressionKind);
+					CompositeAlias oldJoin = isJoin ? null : select.GetDefaultColumns()[0] as CompositeAlias;
+					if (isJoin || oldJoin != null)
 					{
 						CompositeAlias join = new CompositeAlias(input.VariableName, input.VariableType, oldJoin == null ? select.GetDefaultColumns() : oldJoin.GetChildAliases());
 						join.SetComplete(true);
