@@ -1,5 +1,10 @@
 using System;
+using System.Data;
+using System.Data.Common;
+using System.Data.Entity.Core.Common;
 using System.Data.Entity.Core.EntityClient;
+using System.Data.Entity.Core.Mapping;
+using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Core.Objects;
 using System.Globalization;
 using System.IO;
@@ -65,6 +70,29 @@ create or replace function products_cursor(cat int) returns refcursor language p
             }
         }
 
+        /// <summary>
+        /// Lists the database's tables as a model generator does, through the provider's schema model.
+        /// </summary>
+        static void ListTables(string storeConnection)
+        {
+            DbConnection store = DbProviderFactories.GetFactory("JallaRel.PostgreSql").CreateConnection();
+            store.ConnectionString = storeConnection;
+            DbProviderServices services = DbProviderServices.GetProviderServices(store);
+            DbProviderManifest manifest = services.GetProviderManifest(services.GetProviderManifestToken(store));
+            EdmItemCollection csdl = new EdmItemCollection(new[] { manifest.GetInformation(DbProviderManifest.ConceptualSchemaDefinition) });
+            StoreItemCollection ssdl = new StoreItemCollection(new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaDefinition) });
+            StorageMappingItemCollection msl = new StorageMappingItemCollection(csdl, ssdl, new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaMapping) });
+            using (EntityConnection connection = new EntityConnection(new MetadataWorkspace(() => csdl, () => ssdl, () => msl), store))
+            {
+                connection.Open();
+                EntityCommand command = connection.CreateCommand();
+                command.CommandText = "SELECT t.CatalogName, t.SchemaName, t.Name FROM SchemaInformation.Tables AS t ORDER BY t.Name, t.SchemaName";
+                using (DbDataReader reader = command.ExecuteReader(CommandBehavior.SequentialAccess))
+                    while (reader.Read())
+                        Console.WriteLine("{0}.{1}.{2}", reader.GetString(0), reader.GetString(1), reader.GetString(2));
+            }
+        }
+
         public static int Main(string[] args)
         {
             string storeConnection = Environment.GetEnvironmentVariable("JALLAREL_CONNECTION");
@@ -103,6 +131,9 @@ create or replace function products_cursor(cat int) returns refcursor language p
                             Console.WriteLine("rows " + product);
                         foreach (Product product in context.ExecuteFunction<Product>("ProductsCursor", new ObjectParameter("cat", categoryId), new ObjectParameter("result", typeof(byte[]))))
                             Console.WriteLine("cursor " + product);
+                        break;
+                    case "tables":
+                        ListTables(storeConnection);
                         break;
                     default:
                         Console.Error.WriteLine("usage: Shop.exe query TEXT SKIP TAKE | save CATEGORY NAME1 NAME2 | function CATEGORYID | tables");
