@@ -70,7 +70,6 @@ namespace JallaRel.Common.Entity
 		internal string GenerateSql(DbQueryCommandTree tree, out List<string> typeNames)
 		{
 			SelectStatement select = VisitAsSqlSelectExpression(tree.Query, true);
-			select.SetOrdered(true);
 			StringBuilder builder = new StringBuilder(1024);
 			using (IndentedSqlWriter writer = new IndentedSqlWriter(builder))
 				select.RenderSelect(writer, this);
