@@ -88,7 +88,8 @@ namespace JallaRel.Tests
         {
             Same((p, c) => p.OrderBy(x => x.Id).Select(x => new { Upper = x.Name.ToUpper(), Lower = x.Name.ToLower(), x.Name.Length, Trimmed = x.Name.Trim(), Part = x.Name.Substring(1, 2), Index = x.Name.IndexOf("p"), Tail = x.Name + "!" }));
             Same((p, c) => p.Where(x => x.Name.StartsWith("app") || x.Name.EndsWith("%") || x.Name.Contains("'")).OrderBy(x => x.Id));
-            Same((p, c) => p.Where(x => x.Name.Contains("_5")).Select(x => x.Id));
+            string percent = "%";
+            Same((p, c) => p.Where(x => x.Name.Contains(percent)).Select(x => x.Id));
         }
 
         [Fact]
@@ -107,6 +108,8 @@ namespace JallaRel.Tests
             Same((p, c) => c.Where(y => p.Any(x => x.CategoryId == y.Id && x.Price > 5)).Select(y => y.Id));
             Same((p, c) => c.Where(y => !p.Any(x => x.CategoryId == y.Id)).Select(y => y.Id).Concat(c.Where(y => p.All(x => x.Price >= 0)).Select(y => -y.Id)));
             Same((p, c) => c.OrderBy(y => y.Id).Select(y => new { y.Id, First = p.Where(x => x.CategoryId == y.Id).OrderBy(x => x.Price).Select(x => x.Name).FirstOrDefault() }));
+            Same((p, c) => c.OrderBy(y => y.Id).Select(y => new { y.Id, Top = p.Where(x => x.CategoryId == y.Id).OrderByDescending(x => x.Price).Take(2).Sum(x => x.Price) }));
+            Same((p, c) => from y in c join x in p.Where(x => x.Price > 3) on y.Id equals x.CategoryId into g from x in g.DefaultIfEmpty() orderby y.Id, x.Id select new { y.Id, P = (int?)x.Id });
         }
 
         [Fact]
