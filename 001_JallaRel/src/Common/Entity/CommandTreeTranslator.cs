@@ -201,32 +201,39 @@ namespace JallaRel.Common.Entity
 		}
 
 		/// <summary>
-		/// Wraps the old statement as the FROM of a new one; a join keeps its extents behind one alias.
+		/// Wraps the old statement as the FROM of a new one.
 		/// </summary>
 		internal SelectStatement CreateNewSelectExpression(SelectStatement oldStatement, string varName, TypeUsage varType, out AliasSymbol fromSymbol)
 		{
-			fromSymbol = null;
-			if (oldStatement.GetSelectList().IsEmpty())
-			{
-				List<AliasSymbol> columns = AddDefaultColumns(oldStatement);
-				CompositeAlias oldJoin = oldStatement.GetDefaultColumns()[0] as CompositeAlias;
-				if (oldJoin != null)
-				{
-					CompositeAlias join = new CompositeAlias(varName, varType, oldJoin.GetChildAliases());
-					join.SetComplete(true);
-					join.SetJoinedAliases(columns);
-					join.SetExtraAliases(oldJoin.GetExtraAliases());
-					fromSymbol = join;
-				}
-			}
-			if (fromSymbol == null)
-				fromSymbol = oldStatement.IsFlattened() ? new AliasSymbol(varName, varType, oldStatement.GetAliasLookup()) : new AliasSymbol(varName, varType);
+			fromSymbol = AliasOf(oldStatement, varName, varType, false);
 			SelectStatement select = CreateStatement();
 			select.GetFromClause().Add("(");
 			select.GetFromClause().Add(oldStatement);
 			select.GetFromClause().AddNewLine();
 			select.GetFromClause().Add(") ");
 			return select;
+		}
+
+		/// <summary>
+		/// The alias of a select used as the FROM of another; a join keeps its extents behind it.
+		/// </summary>
+		private AliasSymbol AliasOf(SelectStatement select, string varName, TypeUsage varType, bool isJoin)
+		{
+			if (select.GetSelectList().IsEmpty())
+			{
+				List<AliasSymbol> columns = AddDefaultColumns(select);
+				CompositeAlias oldJoin = isJoin ? null : select.GetDefaultColumns()[0] as CompositeAlias;
+				if (isJoin || oldJoin != null)
+				{
+					CompositeAlias join = new CompositeAlias(varName, varType, oldJoin == null ? select.GetDefaultColumns() : oldJoin.GetChildAliases());
+					join.SetComplete(true);
+					join.SetJoinedAliases(columns);
+					if (oldJoin != null)
+						join.SetExtraAliases(oldJoin.GetExtraAliases());
+					return join;
+				}
+			}
+			return select.IsFlattened() ? new AliasSymbol(varName, varType, select.GetAliasLookup()) : new AliasSymbol(varName, varType);
 		}
 
 		internal void DefineOutputColumn(SelectStatement select, string varName, AliasSymbol fromSymbol, bool addToScope)
@@ -571,35 +578,20 @@ namespace JallaRel.Common.Entity
 				_aliasScope.SetAlias(input.VariableName, join);
 				return;
 			}
-			AliasSymbol fromSymbol = null;
+			AliasSymbol fromSymbol;
 			SelectStatement select = fragment as SelectStatement;
 			if (select != null)
 			{
-				if (select.GetSelectList().IsEmpty())
-				{
-					List<AliasSymbol> columns = AddDefaultColumns(select);
-					bool isJoin = IsJoin(input.Expression.ExpressionKind);
-					CompositeAlias oldJoin = isJoin ? null : select.GetDefaultColumns()[0] as CompositeAlias;
-					if (isJoin || oldJoin != null)
-					{
-						CompositeAlias join = new CompositeAlias(input.VariableName, input.VariableType, oldJoin == null ? select.GetDefaultColumns() : oldJoin.GetChildAliases());
-						join.SetComplete(true);
-						join.SetJoinedAliases(columns);
-						if (oldJoin != null)
-							join.SetExtraAliases(oldJoin.GetExtraAliases());
-						fromSymbol = join;
-					}
-				}
-				if (fromSymbol == null && select.IsFlattened())
-					fromSymbol = new AliasSymbol(input.VariableName, input.VariableType, select.GetAliasLookup());
+				fromSymbol = AliasOf(select, input.VariableName, input.VariableType, IsJoin(input.Expression.ExpressionKind));
 				result.GetFromClause().Add(" (");
 				result.GetFromClause().Add(select);
 				result.GetFromClause().Add(" )");
 			}
 			else
+			{
 				WrapFrom(result, fragment, input.Expression);
-			if (fromSymbol == null)
 				fromSymbol = new AliasSymbol(input.VariableName, input.VariableType);
+			}
 			DefineOutputColumn(result, input.VariableName, fromSymbol, true);
 			result.GetSelectedColumns().Add(fromSymbol);
 		}
