@@ -71,18 +71,23 @@ create or replace function products_cursor(cat int) returns refcursor language p
         }
 
         /// <summary>
-        /// Lists the database's tables as a model generator does, through the provider's schema model.
+        /// An entity connection over the provider's schema model, as a model generator makes it.
         /// </summary>
-        static void ListTables(string storeConnection)
+        public static EntityConnection ConnectSchemaModel(DbConnection store)
         {
-            DbConnection store = DbProviderFactories.GetFactory("JallaRel.PostgreSql").CreateConnection();
-            store.ConnectionString = storeConnection;
             DbProviderServices services = DbProviderServices.GetProviderServices(store);
             DbProviderManifest manifest = services.GetProviderManifest(services.GetProviderManifestToken(store));
             EdmItemCollection csdl = new EdmItemCollection(new[] { manifest.GetInformation(DbProviderManifest.ConceptualSchemaDefinition) });
             StoreItemCollection ssdl = new StoreItemCollection(new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaDefinition) });
             StorageMappingItemCollection msl = new StorageMappingItemCollection(csdl, ssdl, new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaMapping) });
-            using (EntityConnection connection = new EntityConnection(new MetadataWorkspace(() => csdl, () => ssdl, () => msl), store))
+            return new EntityConnection(new MetadataWorkspace(() => csdl, () => ssdl, () => msl), store);
+        }
+
+        static void ListTables(string storeConnection)
+        {
+            DbConnection store = DbProviderFactories.GetFactory("JallaRel.PostgreSql").CreateConnection();
+            store.ConnectionString = storeConnection;
+            using (EntityConnection connection = ConnectSchemaModel(store))
             {
                 connection.Open();
                 EntityCommand command = connection.CreateCommand();

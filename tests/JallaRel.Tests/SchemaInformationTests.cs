@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Data.Entity.Core.Common;
 using System.Data.Entity.Core.EntityClient;
-using System.Data.Entity.Core.Mapping;
-using System.Data.Entity.Core.Metadata.Edm;
 using JallaRel.Common.Entity;
 using JallaRel.PostgreSql;
 using Xunit;
@@ -31,16 +28,6 @@ namespace JallaRel.Tests
         const string Relationships = "SELECT r.FromTable.Name AS FromTable, r.FromColumnName, r.ToTable.Name AS ToTable, r.ToColumnName, r.IsCascadeDelete FROM (SELECT fks.ToColumn.Parent AS ToTable, fks.ToColumn.Name AS ToColumnName,"
             + " c.Parent AS FromTable, fks.FromColumn.Name AS FromColumnName, c.DeleteRule = 'CASCADE' AS IsCascadeDelete FROM OfType(SchemaInformation.TableConstraints, Store.ForeignKeyConstraint) AS c,"
             + " (SELECT Ref(fk.Constraint) AS cRef, fk.ToColumn, fk.FromColumn FROM c.ForeignKeys AS fk) AS fks WHERE fks.cRef = Ref(c)) AS r WHERE r.FromTable.SchemaName LIKE @s";
-
-        static EntityConnection Connect(DbConnection store)
-        {
-            var services = DbProviderServices.GetProviderServices(store);
-            var manifest = services.GetProviderManifest(services.GetProviderManifestToken(store));
-            var csdl = new EdmItemCollection(new[] { manifest.GetInformation(DbProviderManifest.ConceptualSchemaDefinition) });
-            var ssdl = new StoreItemCollection(new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaDefinition) });
-            var msl = new StorageMappingItemCollection(csdl, ssdl, new[] { manifest.GetInformation(DbProviderManifest.StoreSchemaMapping) });
-            return new EntityConnection(new MetadataWorkspace(() => csdl, () => ssdl, () => msl), store);
-        }
 
         static List<string> Run(EntityConnection connection, string esql, Func<DbDataReader, string> row)
         {
@@ -71,7 +58,7 @@ namespace JallaRel.Tests
                 setup.ExecuteNonQuery();
                 store.Close();
 
-                using (var connection = Connect(store))
+                using (var connection = Shop.Program.ConnectSchemaModel(store))
                 {
                     connection.Open();
                     var tables = Run(connection, Tables, r => r.GetString(1) + "." + r.GetString(2)).FindAll(t => t.StartsWith("si_test."));
@@ -100,7 +87,7 @@ namespace JallaRel.Tests
         [InlineData(FunctionDetails, 6, "")]
         public void GeneratorQueriesCarryTheMarkersTheCommandResultCounts(string esql, int markers, string orderBy)
         {
-            using (var connection = Connect(new PgSqlConnection()))
+            using (var connection = Shop.Program.ConnectSchemaModel(new PgSqlConnection()))
             {
                 var command = connection.CreateCommand();
                 command.CommandText = esql;
