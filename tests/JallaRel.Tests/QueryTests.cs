@@ -86,7 +86,7 @@ namespace JallaRel.Tests
         [Fact]
         public void StringFunctionsMapToPostgreSql()
         {
-            Same((p, c) => p.OrderBy(x => x.Id).Select(x => new { Upper = x.Name.ToUpper(), Lower = x.Name.ToLower(), x.Name.Length, Trimmed = x.Name.Trim(), Part = x.Name.Substring(1, 2), Index = x.Name.IndexOf("p"), Tail = x.Name + "!" }));
+            Same((p, c) => p.OrderBy(x => x.Id).Select(x => new { Upper = x.Name.ToUpper(), Lower = x.Name.ToLower(), x.Name.Length, Trimmed = x.Name.Trim(), Part = x.Name.Substring(1, 2), Index = x.Name.IndexOf("p"), Tail = x.Name + "!", Text = x.Id.ToString() }));
             Same((p, c) => p.Where(x => x.Name.StartsWith("app") || x.Name.EndsWith("%") || x.Name.Contains("'")).OrderBy(x => x.Id));
             string percent = "%";
             Same((p, c) => p.Where(x => x.Name.Contains(percent)).Select(x => x.Id));

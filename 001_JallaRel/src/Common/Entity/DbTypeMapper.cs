@@ -42,10 +42,15 @@ namespace JallaRel.Common.Entity
 			return TryGetFacetValue(type, FacetNames.UnicodeFacet, out isUnicode);
 		}
 
+		/// <summary>
+		/// A facet with no value, or an unbounded one, reads as the largest value its description allows.
+		/// </summary>
 		internal static T GetFacetValueOrDefault<T>(TypeUsage type, string facetName)
 		{
 			T value;
-			TryGetFacetValue(type, facetName, out value);
+			Facet facet;
+			if (!TryGetFacetValue(type, facetName, out value) && type.Facets.TryGetValue(facetName, false, out facet) && facet.Description.MaxValue is T)
+				value = (T)(object)facet.Description.MaxValue;
 			return value;
 		}
 
