@@ -20,6 +20,7 @@ namespace JallaRel.Tests
             Program.EnsureSchema(QueryTests.Connection);
             using (ObjectContext context = Program.OpenContext(QueryTests.Connection))
             {
+                context.Connection.Open();
                 Category[] categories = { new Category { Name = "function one" }, new Category { Name = "function two" } };
                 foreach (Category category in categories)
                     context.AddObject("Categories", category);
@@ -52,6 +53,7 @@ namespace JallaRel.Tests
         public void FunctionCommandCallsTheStoreFunction()
         {
             Assert.Equal("\"Sales\".get_orders", Build(new PgSqlCommandBuilder(), "Sales", "get_orders", null).CommandText);
+            Assert.Equal("\"1st_orders\"", Build(new PgSqlCommandBuilder(), null, "1st_orders", null).CommandText);
             PgSqlCommand byName = Build(new PgSqlCommandBuilder(), null, null, null);
             Assert.Equal("\"GetOrders\"", byName.CommandText);
             Assert.Equal(CommandType.StoredProcedure, byName.CommandType);
@@ -69,6 +71,8 @@ namespace JallaRel.Tests
             Assert.Equal(ParameterDirection.ReturnValue, result.Direction);
             Assert.Equal(new[] { "result" }, builder.returningParameterNames);
             Assert.True(builder.hasRefCursorResult);
+            Build(builder, null, null, null, FunctionParameter.Create("cat", type("int"), ParameterMode.In));
+            Assert.False(builder.hasRefCursorResult);
         }
     }
 }

@@ -117,9 +117,9 @@ namespace JallaRel.Tests
         {
             using (ObjectContext context = Program.OpenContext(Connection))
             {
-                DbDataRecord row = context.CreateQuery<DbDataRecord>("SELECT TIME'01:02:03.004' AS t, DATETIME'2020-01-02 03:04:05' AS d, true AS b, 'it''s' AS s, 1.5M AS m, 2.5 AS f, -3 AS n, 3000000000L AS l, "
+                DbDataRecord row = context.CreateQuery<DbDataRecord>("SELECT TIME'01:02:03.004' AS t, DATETIME'2020-01-02 03:04:05.678' AS d, true AS b, 'it''s' AS s, 1.5M AS m, 2.5 AS f, -3 AS n, 3000000000L AS l, "
                     + "BINARY'0102' AS x, GUID'0f8fad5b-d9cb-469f-a165-70867728950e' AS g FROM {1} AS one").First();
-                Assert.Equal(new object[] { new TimeSpan(0, 1, 2, 3, 4), new DateTime(2020, 1, 2, 3, 4, 5), true, "it's", 1.5m, 2.5, -3, 3000000000L, new byte[] { 1, 2 }, new Guid("0f8fad5b-d9cb-469f-a165-70867728950e") },
+                Assert.Equal(new object[] { new TimeSpan(0, 1, 2, 3, 4), new DateTime(2020, 1, 2, 3, 4, 5, 678), true, "it's", 1.5m, 2.5, -3, 3000000000L, new byte[] { 1, 2 }, new Guid("0f8fad5b-d9cb-469f-a165-70867728950e") },
                     Enumerable.Range(0, row.FieldCount).Select(row.GetValue).ToArray());
             }
         }

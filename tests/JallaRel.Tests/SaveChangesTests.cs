@@ -6,6 +6,7 @@ using System.Data.Entity.Core.Common.CommandTrees;
 using System.Data.Entity.Core.Common.CommandTrees.ExpressionBuilder;
 using System.Data.Entity.Core.Metadata.Edm;
 using System.Data.Entity.Core.Objects;
+using JallaRel.Common.Entity;
 using JallaRel.PostgreSql;
 using JallaRel.PostgreSql.Entity;
 using Shop;
@@ -75,6 +76,7 @@ namespace JallaRel.Tests
                     DbExpressionBuilder.NewRow(new[] { new KeyValuePair<string, DbExpression>("id", target.Variable.Property("id")) }));
                 DbCommand command = new PgSqlTreeTranslator().CreateCommand(tree, null, new PgSqlProviderManifest("PostgreSql"));
                 Assert.Contains("returning id/*" + PostgreSqlSchemaHelper.ReturningGuidTag + "*/", command.CommandText);
+                Assert.Equal(1, MetaDataRegistry.CountMarkerOccurrences(PostgreSqlSchemaHelper.ReturningGuidTag));
                 command.Connection = new OtherServer("8.1.4");
                 Assert.Equal("Refreshing rows is supported in PostgreSQL Server version 8.2 or higher", Assert.Throws<NotSupportedException>(() => command.ExecuteReader()).Message);
             }

@@ -54,6 +54,7 @@ namespace JallaRel.Tests
                     + " CREATE VIEW si_test.names AS SELECT customer FROM si_test.orders;"
                     + " CREATE FUNCTION si_test.add_one(x int) RETURNS int AS 'SELECT x + 1' LANGUAGE sql;"
                     + " CREATE FUNCTION si_test.open_orders(n int) RETURNS refcursor AS 'DECLARE c refcursor; BEGIN OPEN c FOR SELECT * FROM si_test.orders LIMIT n; RETURN c; END' LANGUAGE plpgsql;"
+                    + " CREATE FUNCTION si_test.pair(a int, b int, OUT x int, OUT y int) AS 'SELECT a, b' LANGUAGE sql;"
                     + " CREATE FUNCTION si_test.all_orders() RETURNS SETOF si_test.orders AS 'SELECT * FROM si_test.orders' LANGUAGE sql;";
                 setup.ExecuteNonQuery();
                 store.Close();
@@ -75,7 +76,8 @@ namespace JallaRel.Tests
                     var parameters = Run(connection, FunctionDetails, r => $"{r["Name"]} {r["ReturnTypeName"]} {r["ParameterName"]} {r["ParameterType"]} {r["Mode"]}");
                     Assert.Equal(new[] {
                         "add_one int x int IN", "all_orders  result returning record IN",
-                        "open_orders  result returning refcursor IN", "open_orders  n int IN" }, parameters);
+                        "open_orders  result returning refcursor IN", "open_orders  n int IN",
+                        "pair  result returning record IN", "pair  a int IN", "pair  b int IN" }, parameters);
                 }
             }
         }

@@ -80,8 +80,9 @@ namespace JallaRel.PostgreSql
 								return true;
 						}
 
-						// A name made only of digits, such as "123", must be quoted.
-						if( isAllNumbers )
+						// A name made only of digits, such as "123", or starting with one, such as
+						// "1abc", must be quoted.
+						if( isAllNumbers || char.IsDigit( trim[ 0 ] ) )
 							return true;
 					}
 				}
@@ -213,16 +214,17 @@ namespace JallaRel.Common.Entity
 		internal static int CountMarkerOccurrences( string text )
 		{
 			const string UID = ProviderMarker;
-			int pos = 0;
+			int pos = -1;
 			int count = 0;
 
-			// The final search that returns -1 still passes through the loop once, so one extra
-			// count is removed afterwards.
-			while( pos > -1 )
+			// The first search starts at index 0; the final search that returns -1 still passes
+			// through the loop once, so one extra count is removed afterwards.
+			do
 			{
 				pos = text.IndexOf( UID, pos + 1 );
 				count++;
 			}
+			while( pos > -1 );
 			count--;
 
 			return count;

@@ -68,9 +68,10 @@ namespace JallaRel.PostgreSql.Entity
 
         protected override void AddFunctionParameters(EdmFunction function, DbCommand command)
         {
-            // The list is per builder and cleared on each call, so it only holds the names of the
-            // last function built.
+            // The list and the refcursor flag are per builder and reset on each call, so they only
+            // describe the last function built.
             returningParameterNames.Clear();
+            hasRefCursorResult = false;
 
             ReadOnlyMetadataCollection<FunctionParameter> cp = function.Parameters;
             foreach (FunctionParameter parameter in cp)

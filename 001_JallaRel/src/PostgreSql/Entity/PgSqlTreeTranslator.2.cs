@@ -91,6 +91,21 @@ namespace JallaRel.PostgreSql.Entity
 					}
 					return cu.GetValue(ordinal);
 				}
+
+				internal DbTransaction cursorTransaction;
+
+				/// <summary>
+				/// Commits the transaction that kept a fetched refcursor open.
+				/// </summary>
+				public override void Close()
+				{
+					base.Close();
+					if (cursorTransaction != null)
+					{
+						cursorTransaction.Commit();
+						cursorTransaction = null;
+					}
+				}
 			}
 
 			private PostgreSqlProviderManifest cq;
@@ -210,13 +225,18 @@ namespace JallaRel.PostgreSql.Entity
 							groupClosed = true;
 						}
 					}
+					// A record routine's OUT parameters are its columns and are skipped; its IN
+					// parameters stay.
 					if (!recordClosed)
 					{
-						if (lastSchema == schema && lastName == name)
+						if (lastSchema != schema || lastName != name)
+						{
+							recordClosed = true;
+						}
+						else if (direction == "OUT")
 						{
 							continue;
 						}
-						recordClosed = true;
 					}
 					// Routines returning refcursor, record or a known table get an extra row named
 					// result; a row that also carries a parameter is split, the original keeping
@@ -241,8 +261,8 @@ namespace JallaRel.PostgreSql.Entity
 						resultRow[resultColumn] = false;
 						resultRow[typeColumn] = DBNull.Value;
 						resultTable.Rows.Add(resultRow);
-						// For record routine f(a IN, b OUT): result and a are kept, b skipped; an
-						// OUT first parameter is dropped too.
+						// For record routine f(a IN, b OUT, c IN): result, a and c are kept, b
+						// skipped; an OUT first parameter is dropped too.
 						if (typeName == "record")
 						{
 							if (direction == "OUT")
@@ -307,7 +327,7 @@ namespace JallaRel.PostgreSql.Entity
 				}
 				// A reader built from a fetched table replaces executing the command; null means
 				// execute normally.
-				return new TypedDataReader((dbDataReader != null) ? dbDataReader : cr.ExecuteReader(behavior), cs, ct);
+				return new TypedDataReader((dbDataReader != null) ? dbDataReader : cr.ExecuteReader(behavior), cs, ct) { cursorTransaction = co ? cr.Transaction : null };
 			}
 
 			private void PrepareCursorCommand()
@@ -326,9 +346,9 @@ namespace JallaRel.PostgreSql.Entity
 					return;
 				}
 				// PostgreSQL closes cursors at transaction end, so the transaction must be open
-				// before the call that returns the cursor name.
+				// before the call that returns the cursor name; the reader commits it on close.
 				IDbConnection connection = cr.Connection;
-				connection.BeginTransaction();
+				cr.Transaction = (DbTransaction)connection.BeginTransaction();
 				object obj = cr.ExecuteScalar();
 				// A non-empty string result is taken as the cursor name and the command is
 				// rewritten to fetch all its rows; anything else throws.
@@ -339,6 +359,7 @@ namespace JallaRel.PostgreSql.Entity
 					cr.CommandText = $"FETCH ALL IN \"{(string)obj}\";";
 					return;
 				}
+				cr.Transaction.Rollback();
 				throw new InvalidOperationException("Can't fetch unknown refcursor");
 			}
 

@@ -369,8 +369,8 @@ namespace JallaRel.PostgreSql.Entity
                     sql.Add("CAST(");
 
                     DateTime time = (DateTime)expression.Value;
-                    // Fractional seconds are dropped because the format stops at whole seconds.
-                    sql.Add(EscapeSingleQuote(time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
+                    // Fractional seconds are kept to the microsecond, the server's timestamp precision.
+                    sql.Add(EscapeSingleQuote(time.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture)));
 
                     sql.Add(" AS ");
                     var typeName = expression.ResultType.EdmType.Name;
