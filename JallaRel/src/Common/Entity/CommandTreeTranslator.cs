@@ -645,13 +645,6 @@ namespace JallaRel.Common.Entity
 			return Text(all ? "NOT EXISTS (" : "EXISTS (", filter, ")");
 		}
 
-		public override ISqlFragment Visit(DbLimitExpression expression)
-		{
-			return Visit10(expression);
-		}
-
-		public abstract ISqlFragment Visit10(DbLimitExpression expression);
-
 		/// <summary>
 		/// A LIMIT or OFFSET count: a constant or a parameter.
 		/// </summary>
@@ -718,15 +711,10 @@ namespace JallaRel.Common.Entity
 			return Text(":" + expression.ParameterName);
 		}
 
-		public override ISqlFragment Visit(DbConstantExpression expression)
-		{
-			return Visit11(expression);
-		}
-
 		/// <summary>
 		/// Text in single quotes, numbers in invariant form, other kinds as typed literals.
 		/// </summary>
-		public virtual ISqlFragment Visit11(DbConstantExpression expression)
+		public override ISqlFragment Visit(DbConstantExpression expression)
 		{
 			object value = expression.Value;
 			PrimitiveTypeKind kind;
@@ -763,11 +751,6 @@ namespace JallaRel.Common.Entity
 		}
 
 		public override ISqlFragment Visit(DbCastExpression expression)
-		{
-			return Visit12(expression);
-		}
-
-		public virtual ISqlFragment Visit12(DbCastExpression expression)
 		{
 			SqlTextBlock sql = new SqlTextBlock();
 			AppendCastExpression(sql, Text("(", expression.Argument.Accept(this), ")"), expression.ResultType);

@@ -314,7 +314,7 @@ namespace JallaRel.Common.Entity
 				WriteBinary(expression, " and ");
 			}
 
-			public override void Visit8(DbComparisonExpression expression)
+			public override void Visit(DbComparisonExpression expression)
 			{
 				WriteBinary(expression, " = ");
 				// Every equality in a predicate is recorded as a key, with the right side taken as
@@ -322,20 +322,20 @@ namespace JallaRel.Common.Entity
 				RecordKeyParameter(expression.Left, expression.Right);
 			}
 
-			public override void Visit7(DbConstantExpression expression)
+			public override void Visit(DbConstantExpression expression)
 			{
 				DbParameterBase parameter = AddParameter(expression.Value, expression.ResultType);
 				// Parameters are referenced in the text with a colon prefix, e.g. ":p0".
 				sql.Append(":" + parameter.ParameterName);
 			}
 
-			public override void Visit6(DbIsNullExpression expression)
+			public override void Visit(DbIsNullExpression expression)
 			{
 				expression.Argument.Accept(this);
 				sql.Append(" is null");
 			}
 
-			public override void Visit5(DbNewInstanceExpression expression)
+			public override void Visit(DbNewInstanceExpression expression)
 			{
 				bool first = true;
 				foreach (DbExpression argument in expression.Arguments)
@@ -352,19 +352,19 @@ namespace JallaRel.Common.Entity
 				}
 			}
 
-			public override void Visit4(DbNotExpression expression)
+			public override void Visit(DbNotExpression expression)
 			{
 				sql.Append("not (");
 				expression.Argument.Accept(this);
 				sql.Append(")");
 			}
 
-			public override void Visit3(DbNullExpression expression)
+			public override void Visit(DbNullExpression expression)
 			{
 				sql.Append("null");
 			}
 
-			public override void VisitOr(DbOrExpression expression)
+			public override void Visit(DbOrExpression expression)
 			{
 				WriteBinary(expression, " or ");
 			}
@@ -390,9 +390,9 @@ namespace JallaRel.Common.Entity
 				return parameters;
 			}
 
-			public override void Visit2(DbScanExpression expression)
+			public override void Visit(DbScanExpression expression)
 			{
-				base.Visit2(expression);
+				base.Visit(expression);
 			}
 		}
 

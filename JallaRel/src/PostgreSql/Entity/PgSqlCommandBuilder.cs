@@ -123,12 +123,12 @@ namespace JallaRel.PostgreSql.Entity
             {
             }
 
-            public override void Visit9(DbPropertyExpression expression)
+            public override void Visit(DbPropertyExpression expression)
             {
                 sql.Append(PostgreSqlSchemaHelper.FormatIdentifier(expression.Property.Name));
             }
 
-            public override void Visit2(DbScanExpression expression)
+            public override void Visit(DbScanExpression expression)
             {
                 sql.Append(PostgreSqlSchemaHelper.FormatIdentifier(expression.Target.Name));
             }

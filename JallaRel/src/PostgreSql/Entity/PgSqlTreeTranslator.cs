@@ -327,12 +327,12 @@ namespace JallaRel.PostgreSql.Entity
             return new PgSqlCommandResult(command, null, resultTypes, builder.returningParameterNames, builder.hasRefCursorResult);
         }
 
-        public override ISqlFragment Visit12(DbCastExpression expression)
+        public override ISqlFragment Visit(DbCastExpression expression)
         {
-            return base.Visit12(expression);
+            return base.Visit(expression);
         }
 
-        public override ISqlFragment Visit11(DbConstantExpression expression)
+        public override ISqlFragment Visit(DbConstantExpression expression)
         {
             PrimitiveTypeKind constantType;
             SqlTextBlock sql = new SqlTextBlock();
@@ -382,7 +382,7 @@ namespace JallaRel.PostgreSql.Entity
                     return sql;
             }
 
-            return base.Visit11(expression);
+            return base.Visit(expression);
         }
 
         public override ISqlFragment Visit(DbSkipExpression expression)
@@ -418,7 +418,7 @@ namespace JallaRel.PostgreSql.Entity
             return input;
         }
 
-        public override ISqlFragment Visit10(DbLimitExpression expression)
+        public override ISqlFragment Visit(DbLimitExpression expression)
         {
             PgSqlSelectStatement input = (PgSqlSelectStatement)VisitAsSqlSelectExpression(expression.Argument, false);
 
