@@ -869,22 +869,22 @@ namespace JallaRel.Common.Entity
 		#region EntityCommandBase
 
 		/// <summary>
-		/// A command over the provider command cr; readers come from CreateDataReader.
+		/// A command over the provider command; readers come from CreateDataReader.
 		/// </summary>
 		internal abstract class EntityCommandBase : DbCommand
 		{
-			protected static List<string> cp;
-			protected DbCommand cr;
-			protected List<string> cs;
-			protected List<Type> ct;
-			protected List<string> cn;
-			protected bool co;
+			protected static List<string> tableNames;
+			protected DbCommand command;
+			protected List<string> typeNames;
+			protected List<Type> clrTypes;
+			protected List<string> returningParameterNames;
+			protected bool fetchCursor;
 
 			protected EntityCommandBase(DbCommand command, List<string> typeNames, List<Type> clrTypes)
 			{
-				cr = command;
-				cs = typeNames;
-				ct = clrTypes;
+				this.command = command;
+				this.typeNames = typeNames;
+				this.clrTypes = clrTypes;
 			}
 
 			protected abstract EntityDataReader CreateDataReader(CommandBehavior behavior);
@@ -894,43 +894,43 @@ namespace JallaRel.Common.Entity
 			/// <summary>
 			/// Replaces oldText with newText in the command's text; a text without oldText stays.
 			/// </summary>
-			protected void a(string oldText, string newText, string failureMessage)
+			protected void ReplaceCommandText(string oldText, string newText, string failureMessage)
 			{
-				cr.CommandText = cr.CommandText.Replace(oldText, newText);
+				command.CommandText = command.CommandText.Replace(oldText, newText);
 			}
 
-			public override string CommandText { get { return cr.CommandText; } set { cr.CommandText = value; } }
-			public override int CommandTimeout { get { return cr.CommandTimeout; } set { cr.CommandTimeout = value; } }
-			public override CommandType CommandType { get { return cr.CommandType; } set { cr.CommandType = value; } }
-			public override bool DesignTimeVisible { get { return cr.DesignTimeVisible; } set { cr.DesignTimeVisible = value; } }
-			public override UpdateRowSource UpdatedRowSource { get { return cr.UpdatedRowSource; } set { cr.UpdatedRowSource = value; } }
-			protected override DbConnection DbConnection { get { return cr.Connection; } set { cr.Connection = value; } }
-			protected override DbTransaction DbTransaction { get { return cr.Transaction; } set { cr.Transaction = value; } }
-			protected override DbParameterCollection DbParameterCollection { get { return cr.Parameters; } }
-			public override void Cancel() { cr.Cancel(); }
-			public override void Prepare() { cr.Prepare(); }
-			protected override DbParameter CreateDbParameter() { return cr.CreateParameter(); }
-			public override int ExecuteNonQuery() { return cr.ExecuteNonQuery(); }
-			public override object ExecuteScalar() { return cr.ExecuteScalar(); }
+			public override string CommandText { get { return command.CommandText; } set { command.CommandText = value; } }
+			public override int CommandTimeout { get { return command.CommandTimeout; } set { command.CommandTimeout = value; } }
+			public override CommandType CommandType { get { return command.CommandType; } set { command.CommandType = value; } }
+			public override bool DesignTimeVisible { get { return command.DesignTimeVisible; } set { command.DesignTimeVisible = value; } }
+			public override UpdateRowSource UpdatedRowSource { get { return command.UpdatedRowSource; } set { command.UpdatedRowSource = value; } }
+			protected override DbConnection DbConnection { get { return command.Connection; } set { command.Connection = value; } }
+			protected override DbTransaction DbTransaction { get { return command.Transaction; } set { command.Transaction = value; } }
+			protected override DbParameterCollection DbParameterCollection { get { return command.Parameters; } }
+			public override void Cancel() { command.Cancel(); }
+			public override void Prepare() { command.Prepare(); }
+			protected override DbParameter CreateDbParameter() { return command.CreateParameter(); }
+			public override int ExecuteNonQuery() { return command.ExecuteNonQuery(); }
+			public override object ExecuteScalar() { return command.ExecuteScalar(); }
 			protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) { return CreateDataReader(behavior); }
 
 			/// <summary>
-			/// Values go through ReadValue; every other member goes to the reader cu.
+			/// Values go through ReadValue; every other member goes to the provider's reader.
 			/// </summary>
 			internal class EntityDataReader : DbDataReader
 			{
-				protected DbDataReader cu;
-				protected List<string> b;
-				protected List<Type> c;
+				protected DbDataReader reader;
+				protected List<string> typeNames;
+				protected List<Type> clrTypes;
 
 				public EntityDataReader(DbDataReader reader, List<string> typeNames, List<Type> clrTypes)
 				{
-					cu = reader;
-					b = typeNames;
-					c = clrTypes;
+					this.reader = reader;
+					this.typeNames = typeNames;
+					this.clrTypes = clrTypes;
 				}
 
-				protected virtual object ReadValue(int ordinal) { return cu.GetValue(ordinal); }
+				protected virtual object ReadValue(int ordinal) { return reader.GetValue(ordinal); }
 
 				public override object GetValue(int ordinal) { return ReadValue(ordinal); }
 
@@ -942,37 +942,37 @@ namespace JallaRel.Common.Entity
 					return count;
 				}
 
-				public override object this[int ordinal] { get { return cu[ordinal]; } }
-				public override object this[string name] { get { return cu[name]; } }
-				public override int Depth { get { return cu.Depth; } }
-				public override int FieldCount { get { return cu.FieldCount; } }
-				public override bool HasRows { get { return cu.HasRows; } }
-				public override bool IsClosed { get { return cu.IsClosed; } }
-				public override int RecordsAffected { get { return cu.RecordsAffected; } }
-				public override void Close() { cu.Close(); }
-				public override DataTable GetSchemaTable() { return cu.GetSchemaTable(); }
-				public override bool GetBoolean(int ordinal) { return cu.GetBoolean(ordinal); }
-				public override byte GetByte(int ordinal) { return cu.GetByte(ordinal); }
-				public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) { return cu.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length); }
-				public override char GetChar(int ordinal) { return cu.GetChar(ordinal); }
-				public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) { return cu.GetChars(ordinal, dataOffset, buffer, bufferOffset, length); }
-				public override string GetDataTypeName(int ordinal) { return cu.GetDataTypeName(ordinal); }
-				public override DateTime GetDateTime(int ordinal) { return cu.GetDateTime(ordinal); }
-				public override decimal GetDecimal(int ordinal) { return cu.GetDecimal(ordinal); }
-				public override double GetDouble(int ordinal) { return cu.GetDouble(ordinal); }
-				public override System.Collections.IEnumerator GetEnumerator() { return cu.GetEnumerator(); }
-				public override Type GetFieldType(int ordinal) { return cu.GetFieldType(ordinal); }
-				public override float GetFloat(int ordinal) { return cu.GetFloat(ordinal); }
-				public override Guid GetGuid(int ordinal) { return cu.GetGuid(ordinal); }
-				public override short GetInt16(int ordinal) { return cu.GetInt16(ordinal); }
-				public override int GetInt32(int ordinal) { return cu.GetInt32(ordinal); }
-				public override long GetInt64(int ordinal) { return cu.GetInt64(ordinal); }
-				public override string GetName(int ordinal) { return cu.GetName(ordinal); }
-				public override int GetOrdinal(string name) { return cu.GetOrdinal(name); }
-				public override string GetString(int ordinal) { return cu.GetString(ordinal); }
-				public override bool IsDBNull(int ordinal) { return cu.IsDBNull(ordinal); }
-				public override bool NextResult() { return cu.NextResult(); }
-				public override bool Read() { return cu.Read(); }
+				public override object this[int ordinal] { get { return reader[ordinal]; } }
+				public override object this[string name] { get { return reader[name]; } }
+				public override int Depth { get { return reader.Depth; } }
+				public override int FieldCount { get { return reader.FieldCount; } }
+				public override bool HasRows { get { return reader.HasRows; } }
+				public override bool IsClosed { get { return reader.IsClosed; } }
+				public override int RecordsAffected { get { return reader.RecordsAffected; } }
+				public override void Close() { reader.Close(); }
+				public override DataTable GetSchemaTable() { return reader.GetSchemaTable(); }
+				public override bool GetBoolean(int ordinal) { return reader.GetBoolean(ordinal); }
+				public override byte GetByte(int ordinal) { return reader.GetByte(ordinal); }
+				public override long GetBytes(int ordinal, long dataOffset, byte[] buffer, int bufferOffset, int length) { return reader.GetBytes(ordinal, dataOffset, buffer, bufferOffset, length); }
+				public override char GetChar(int ordinal) { return reader.GetChar(ordinal); }
+				public override long GetChars(int ordinal, long dataOffset, char[] buffer, int bufferOffset, int length) { return reader.GetChars(ordinal, dataOffset, buffer, bufferOffset, length); }
+				public override string GetDataTypeName(int ordinal) { return reader.GetDataTypeName(ordinal); }
+				public override DateTime GetDateTime(int ordinal) { return reader.GetDateTime(ordinal); }
+				public override decimal GetDecimal(int ordinal) { return reader.GetDecimal(ordinal); }
+				public override double GetDouble(int ordinal) { return reader.GetDouble(ordinal); }
+				public override System.Collections.IEnumerator GetEnumerator() { return reader.GetEnumerator(); }
+				public override Type GetFieldType(int ordinal) { return reader.GetFieldType(ordinal); }
+				public override float GetFloat(int ordinal) { return reader.GetFloat(ordinal); }
+				public override Guid GetGuid(int ordinal) { return reader.GetGuid(ordinal); }
+				public override short GetInt16(int ordinal) { return reader.GetInt16(ordinal); }
+				public override int GetInt32(int ordinal) { return reader.GetInt32(ordinal); }
+				public override long GetInt64(int ordinal) { return reader.GetInt64(ordinal); }
+				public override string GetName(int ordinal) { return reader.GetName(ordinal); }
+				public override int GetOrdinal(string name) { return reader.GetOrdinal(name); }
+				public override string GetString(int ordinal) { return reader.GetString(ordinal); }
+				public override bool IsDBNull(int ordinal) { return reader.IsDBNull(ordinal); }
+				public override bool NextResult() { return reader.NextResult(); }
+				public override bool Read() { return reader.Read(); }
 			}
 		}
 

@@ -23,73 +23,73 @@ namespace JallaRel.PostgreSql.Entity
 				}
 
 				/// <summary>
-				/// Null comes first because typed getters throw on DBNull. A name in b wins over
-				/// the type in c; unknown names fall through.
+				/// Null comes first because typed getters throw on DBNull. A name in typeNames wins
+				/// over the type in clrTypes; unknown names fall through.
 				/// </summary>
 				protected override object ReadValue(int ordinal)
 				{
-					if (cu.IsDBNull(ordinal))
+					if (reader.IsDBNull(ordinal))
 					{
 						return DBNull.Value;
 					}
-					Type fieldType = cu.GetFieldType(ordinal);
-					if (b != null && ordinal < b.Count)
+					Type fieldType = reader.GetFieldType(ordinal);
+					if (typeNames != null && ordinal < typeNames.Count)
 					{
-						switch (b[ordinal].ToLowerInvariant())
+						switch (typeNames[ordinal].ToLowerInvariant())
 						{
 						case "int16":
-							return cu.GetInt16(ordinal);
+							return reader.GetInt16(ordinal);
 						case "int32":
-							return cu.GetInt32(ordinal);
+							return reader.GetInt32(ordinal);
 						case "int64":
-							return cu.GetInt64(ordinal);
+							return reader.GetInt64(ordinal);
 						case "decimal":
-							return cu.GetDecimal(ordinal);
+							return reader.GetDecimal(ordinal);
 						case "single":
-							return cu.GetFloat(ordinal);
+							return reader.GetFloat(ordinal);
 						case "double":
-							return cu.GetDouble(ordinal);
+							return reader.GetDouble(ordinal);
 						case "string":
-							return cu.GetString(ordinal);
+							return reader.GetString(ordinal);
 						case "time":
 							// Unboxing throws unless the provider returns a TimeSpan for this
 							// column.
-							return (TimeSpan)cu.GetValue(ordinal);
+							return (TimeSpan)reader.GetValue(ordinal);
 						case "datetime":
-							return cu.GetDateTime(ordinal);
+							return reader.GetDateTime(ordinal);
 						case "boolean":
-							return cu.GetBoolean(ordinal);
+							return reader.GetBoolean(ordinal);
 						case "guid":
-							return cu.GetGuid(ordinal);
+							return reader.GetGuid(ordinal);
 						case "binary":
-							return cu.GetValue(ordinal);
+							return reader.GetValue(ordinal);
 						}
 					}
-					if (c != null && ordinal < c.Count)
+					if (clrTypes != null && ordinal < clrTypes.Count)
 					{
-						Type type = c[ordinal];
+						Type type = clrTypes[ordinal];
 						// Only mismatched types are converted; otherwise GetValue is returned.
 						if (fieldType != type)
 						{
 							if (type == typeof(string) && fieldType == typeof(BitArray))
 							{
-								return cu.GetString(ordinal);
+								return reader.GetString(ordinal);
 							}
 							if (type == typeof(DateTime) && fieldType == typeof(TimeSpan))
 							{
-								return cu.GetDateTime(ordinal);
+								return reader.GetDateTime(ordinal);
 							}
 							if (type == typeof(string) && fieldType == typeof(TimeSpan))
 							{
-								return cu.GetString(ordinal);
+								return reader.GetString(ordinal);
 							}
 							if (type == typeof(Guid))
 							{
-								return cu.GetGuid(ordinal);
+								return reader.GetGuid(ordinal);
 							}
 						}
 					}
-					return cu.GetValue(ordinal);
+					return reader.GetValue(ordinal);
 				}
 
 				internal DbTransaction cursorTransaction;
@@ -108,46 +108,46 @@ namespace JallaRel.PostgreSql.Entity
 				}
 			}
 
-			private PostgreSqlProviderManifest cq;
+			private PostgreSqlProviderManifest serverInfo;
 
 			/// <summary>
-			/// cp is static: table names one command collects are matched by a later
+			/// tableNames is static: table names one command collects are matched by a later
 			/// ReadFunctionParameters.
 			/// </summary>
 			static PgSqlCommandResult()
 			{
-				cp = new List<string>();
+				tableNames = new List<string>();
 			}
 
 			public PgSqlCommandResult(DbCommand command, List<string> typeNames, List<Type> clrTypes)
 				: base(command, typeNames, clrTypes)
 			{
-				cn = new List<string>();
-				co = false;
+				returningParameterNames = new List<string>();
+				fetchCursor = false;
 			}
 
-			public PgSqlCommandResult(DbCommand command, List<string> typeNames, List<Type> clrTypes, List<string> cursorParameterNames, bool fetchCursor)
+			public PgSqlCommandResult(DbCommand command, List<string> typeNames, List<Type> clrTypes, List<string> returningParameterNames, bool fetchCursor)
 				: base(command, typeNames, clrTypes)
 			{
-				cn = cursorParameterNames;
-				co = fetchCursor;
+				this.returningParameterNames = returningParameterNames;
+				this.fetchCursor = fetchCursor;
 			}
 
 			private void SortTables()
 			{
-				a("ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC", " order by 3, 4 ", "ListTables failed");
+				ReplaceCommandText("ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC", " order by 3, 4 ", "ListTables failed");
 			}
 
 			private void SortViews()
 			{
-				a("ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC", " order by 3, 4 ", "ListViews failed");
+				ReplaceCommandText("ORDER BY \"Project1\".\"Name\" ASC, \"Project1\".\"SchemaName\" ASC", " order by 3, 4 ", "ListViews failed");
 			}
 
 			private void SortFunctions()
 			{
 				if (MetaDataRegistry.ContainsAllItems(CommandText, MetaDataRegistry.RoutineSchemaNames))
 				{
-					a("ORDER BY \"Project3\".\"C3\" ASC, \"Project3\".\"C2\" ASC", " order by 3, 4 ", "ListFunctions failed");
+					ReplaceCommandText("ORDER BY \"Project3\".\"C3\" ASC, \"Project3\".\"C2\" ASC", " order by 3, 4 ", "ListFunctions failed");
 				}
 			}
 
@@ -157,18 +157,18 @@ namespace JallaRel.PostgreSql.Entity
 				{
 					return null;
 				}
-				PgSqlDataTable pgSqlDataTable = new PgSqlDataTable((PgSqlCommand)cr, (PgSqlConnection)Connection);
+				PgSqlDataTable pgSqlDataTable = new PgSqlDataTable((PgSqlCommand)command, (PgSqlConnection)Connection);
 				pgSqlDataTable.FetchAll = true;
 				pgSqlDataTable.Open();
-				cp.Clear();
+				tableNames.Clear();
 				foreach (DataRow row in pgSqlDataTable.Rows)
 				{
 					// Keys look like db.public.orders and are compared verbatim with result type
 					// names.
 					string text = $"{row["CatalogName"]}.{row["SchemaName"]}.{row["Name"]}";
-					if (!cp.Contains(text))
+					if (!tableNames.Contains(text))
 					{
-						cp.Add(text);
+						tableNames.Add(text);
 					}
 				}
 				return new DataTableReader(pgSqlDataTable);
@@ -180,7 +180,7 @@ namespace JallaRel.PostgreSql.Entity
 				{
 					return null;
 				}
-				PgSqlDataTable pgSqlDataTable = new PgSqlDataTable((PgSqlCommand)cr, (PgSqlConnection)Connection);
+				PgSqlDataTable pgSqlDataTable = new PgSqlDataTable((PgSqlCommand)command, (PgSqlConnection)Connection);
 				pgSqlDataTable.FetchAll = true;
 				pgSqlDataTable.Open();
 				PgSqlDataTable resultTable = (PgSqlDataTable)pgSqlDataTable.Clone();
@@ -241,7 +241,7 @@ namespace JallaRel.PostgreSql.Entity
 					// Routines returning refcursor, record or a known table get an extra row named
 					// result; a row that also carries a parameter is split, the original keeping
 					// the parameter with result flag and type cleared.
-					if (groupClosed && isResult && (typeName == "refcursor" || typeName == "record" || cp.Contains(typeName)))
+					if (groupClosed && isResult && (typeName == "refcursor" || typeName == "record" || tableNames.Contains(typeName)))
 					{
 						DataRow resultRow = dataRow;
 						if (hasParameter)
@@ -282,8 +282,9 @@ namespace JallaRel.PostgreSql.Entity
 						addRow = false;
 					}
 				}
-				// Table-typed results are recognised only after a tables query has filled cp.
-				cp.Clear();
+				// Table-typed results are recognised only after a tables query has filled
+				// tableNames.
+				tableNames.Clear();
 				return new DataTableReader(resultTable);
 			}
 
@@ -295,7 +296,7 @@ namespace JallaRel.PostgreSql.Entity
 				DbDataReader dbDataReader = null;
 				if (num > 0)
 				{
-					cq = new PostgreSqlProviderManifest((PgSqlConnection)Connection, !CommandText.Contains("{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}"));
+					serverInfo = new PostgreSqlProviderManifest((PgSqlConnection)Connection, !CommandText.Contains("{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}"));
 					if (num == 1 && CommandText.Contains(MetaDataRegistry.TablesSchemaName))
 					{
 						SortTables();
@@ -321,51 +322,51 @@ namespace JallaRel.PostgreSql.Entity
 						CheckReturningSupport(Connection);
 					}
 				}
-				if (cr.Parameters.Count > 0)
+				if (command.Parameters.Count > 0)
 				{
 					PrepareCursorCommand();
 				}
 				// A reader built from a fetched table replaces executing the command; null means
 				// execute normally.
-				return new TypedDataReader((dbDataReader != null) ? dbDataReader : cr.ExecuteReader(behavior), cs, ct) { cursorTransaction = co ? cr.Transaction : null };
+				return new TypedDataReader((dbDataReader != null) ? dbDataReader : command.ExecuteReader(behavior), typeNames, clrTypes) { cursorTransaction = fetchCursor ? command.Transaction : null };
 			}
 
 			private void PrepareCursorCommand()
 			{
 				// Iterating backwards keeps indexes valid while removing.
-				for (int num = cr.Parameters.Count - 1; num >= 0; num--)
+				for (int num = command.Parameters.Count - 1; num >= 0; num--)
 				{
-					PgSqlParameter pgSqlParameter = (PgSqlParameter)cr.Parameters[num];
-					if (pgSqlParameter.PgSqlType == (PgSqlType)1 && cn.Contains(pgSqlParameter.ParameterName))
+					PgSqlParameter pgSqlParameter = (PgSqlParameter)command.Parameters[num];
+					if (pgSqlParameter.PgSqlType == (PgSqlType)1 && returningParameterNames.Contains(pgSqlParameter.ParameterName))
 					{
-						cr.Parameters.Remove(pgSqlParameter);
+						command.Parameters.Remove(pgSqlParameter);
 					}
 				}
-				if (!co)
+				if (!fetchCursor)
 				{
 					return;
 				}
 				// PostgreSQL closes cursors at transaction end, so the transaction must be open
 				// before the call that returns the cursor name; the reader commits it on close.
-				IDbConnection connection = cr.Connection;
-				cr.Transaction = (DbTransaction)connection.BeginTransaction();
-				object obj = cr.ExecuteScalar();
+				IDbConnection connection = command.Connection;
+				command.Transaction = (DbTransaction)connection.BeginTransaction();
+				object obj = command.ExecuteScalar();
 				// A non-empty string result is taken as the cursor name and the command is
 				// rewritten to fetch all its rows; anything else throws.
 				if (obj is string && !string.IsNullOrEmpty((string)obj))
 				{
-					cr.Parameters.Clear();
-					cr.CommandType = CommandType.Text;
-					cr.CommandText = $"FETCH ALL IN \"{(string)obj}\";";
+					command.Parameters.Clear();
+					command.CommandType = CommandType.Text;
+					command.CommandText = $"FETCH ALL IN \"{(string)obj}\";";
 					return;
 				}
-				cr.Transaction.Rollback();
+				command.Transaction.Rollback();
 				throw new InvalidOperationException("Can't fetch unknown refcursor");
 			}
 
 			private void CheckReturningSupport(DbConnection connection)
 			{
-				if (!cq.IsVersion82OrLater)
+				if (!serverInfo.IsVersion82OrLater)
 				{
 					throw new NotSupportedException("Refreshing rows is supported in PostgreSQL Server version 8.2 or higher");
 				}
@@ -375,9 +376,9 @@ namespace JallaRel.PostgreSql.Entity
 			{
 				// Returns null when the command cannot be cloned; the copy shares the cursor name
 				// list.
-				if (cr is ICloneable { } cloneable)
+				if (command is ICloneable { } cloneable)
 				{
-					return new PgSqlCommandResult((DbCommand)cloneable.Clone(), cs, ct, cn, co);
+					return new PgSqlCommandResult((DbCommand)cloneable.Clone(), typeNames, clrTypes, returningParameterNames, fetchCursor);
 				}
 				return null;
 			}
