@@ -93,8 +93,8 @@ namespace JallaRel.Tests
         [Fact]
         public void VersionTextMapsToStorageVersion()
         {
-            Assert.Equal("15.18.00", PostgreSqlSchemaHelper.CountMarkerOccurrences("PostgreSQL 15.18 (Debian 15.18-0+deb12u1) on x86_64"));
-            Assert.Equal("08.03.05", PostgreSqlSchemaHelper.CountMarkerOccurrences("PostgreSQL 8.3.5 on i686"));
+            Assert.Equal("15.18.00", PostgreSqlSchemaHelper.ParseServerVersion("PostgreSQL 15.18 (Debian 15.18-0+deb12u1) on x86_64"));
+            Assert.Equal("08.03.05", PostgreSqlSchemaHelper.ParseServerVersion("PostgreSQL 8.3.5 on i686"));
             Assert.Equal(PostgreSqlVersion.Version7, PostgreSqlProviderManifest.ToStorageVersion(new Version(7, 4)));
             Assert.Equal(PostgreSqlVersion.Version81, PostgreSqlProviderManifest.ToStorageVersion(new Version(8, 1)));
             Assert.Equal(PostgreSqlVersion.Version8Later, PostgreSqlProviderManifest.ToStorageVersion(new Version(8, 4)));

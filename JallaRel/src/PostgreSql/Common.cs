@@ -169,27 +169,26 @@ namespace JallaRel.PostgreSql
 		}
 
 		/// <summary>
-		/// Hides the base marker-counting method with "new"; this one turns a server version string
-		/// into a Version-parsable "major.minor.release" text.
+		/// Turns a server version string into a Version-parsable "major.minor.release" text.
 		/// </summary>
-		internal new static string CountMarkerOccurrences( string sModule)
+		internal static string ParseServerVersion( string sVersion )
 		{
-			if( sModule == null )
+			if( sVersion == null )
 				throw new InvalidOperationException();
 
-			int pos = sModule.IndexOf( ' ' );
-			int pos2 = sModule.IndexOf( ' ', pos + 1 );
+			int pos = sVersion.IndexOf( ' ' );
+			int pos2 = sVersion.IndexOf( ' ', pos + 1 );
 			// Takes the second space-delimited token of the server version text, so the text must
 			// contain at least two spaces; for example "PostgreSQL 8.3.5 on ..." yields "8.3.5".
-			sModule = sModule.Substring( pos + 1, pos2 - pos - 1 );
+			sVersion = sVersion.Substring( pos + 1, pos2 - pos - 1 );
 			pos = 0;
 
 			
-			int major = JallaRel.Common.Utils.TryParseInt( sModule, ref pos );
+			int major = JallaRel.Common.Utils.TryParseInt( sVersion, ref pos );
 			pos++;
-			int minor = JallaRel.Common.Utils.TryParseInt( sModule, ref pos );
+			int minor = JallaRel.Common.Utils.TryParseInt( sVersion, ref pos );
 			pos++;
-			int release = JallaRel.Common.Utils.TryParseInt( sModule, ref pos );
+			int release = JallaRel.Common.Utils.TryParseInt( sVersion, ref pos );
 
 			// Each part is padded to two digits, so "8.3.5" becomes "08.03.05", which
 			// System.Version still reads as 8.3.5.
@@ -293,8 +292,8 @@ namespace JallaRel.PostgreSql.Entity
 
 		private void Init( PgSqlConnection conn, bool raiseErrors )
 		{
-			string cs = GetServerVersion( conn );
-			string sVersion = PostgreSqlSchemaHelper.CountMarkerOccurrences( cs );
+			string sServerVersion = GetServerVersion( conn );
+			string sVersion = PostgreSqlSchemaHelper.ParseServerVersion( sServerVersion );
 			serverVersion = new Version( sVersion );
 			m_PgSqlVersion = ToStorageVersion( serverVersion );
 			// Versions 6 and 7 map to enum values but are not accepted here, so only 8.0 and later
