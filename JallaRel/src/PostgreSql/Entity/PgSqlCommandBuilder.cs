@@ -37,7 +37,7 @@ namespace JallaRel.PostgreSql.Entity
                 commandText.Append("returning ");
                 returning.Accept(inputStatement);
                 // The comment marker is appended after the returning list in the SQL text.
-                commandText.AppendFormat(CultureInfo.InvariantCulture, "/*{0}*/ ", "{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}");
+                commandText.AppendFormat(CultureInfo.InvariantCulture, "/*{0}*/ ", PostgreSqlSchemaHelper.ReturningGuidTag);
             }
         }
 

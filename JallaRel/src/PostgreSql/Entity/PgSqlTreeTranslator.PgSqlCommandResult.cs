@@ -292,32 +292,32 @@ namespace JallaRel.PostgreSql.Entity
 			{
 				// Marker count picks the handling: one with the table or view name sorts, two
 				// sorts functions, eight reads tables, six reads function parameters.
-				int num = MetaDataRegistry.CountMarkerOccurrences(CommandText);
+				int markerCount = MetaDataRegistry.CountMarkerOccurrences(CommandText);
 				DbDataReader dbDataReader = null;
-				if (num > 0)
+				if (markerCount > 0)
 				{
-					serverInfo = new PostgreSqlProviderManifest((PgSqlConnection)Connection, !CommandText.Contains("{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}"));
-					if (num == 1 && CommandText.Contains(MetaDataRegistry.TablesSchemaName))
+					serverInfo = new PostgreSqlProviderManifest((PgSqlConnection)Connection, !CommandText.Contains(PostgreSqlSchemaHelper.ReturningGuidTag));
+					if (markerCount == 1 && CommandText.Contains(MetaDataRegistry.TablesSchemaName))
 					{
 						SortTables();
 					}
-					if (num == 1 && CommandText.Contains(MetaDataRegistry.ViewsSchemaName))
+					if (markerCount == 1 && CommandText.Contains(MetaDataRegistry.ViewsSchemaName))
 					{
 						SortViews();
 					}
-					if (num == 2)
+					if (markerCount == 2)
 					{
 						SortFunctions();
 					}
-					if (num == 8)
+					if (markerCount == 8)
 					{
 						dbDataReader = ReadTables();
 					}
-					if (num == 6)
+					if (markerCount == 6)
 					{
 						dbDataReader = ReadFunctionParameters();
 					}
-					if (CommandText.Contains("{BFD32F32-EEE4-4826-9725-C489B0EE1ACC}{90E2E41D-F88B-4691-8396-425B6AB8F575 RETURNING}"))
+					if (CommandText.Contains(PostgreSqlSchemaHelper.ReturningGuidTag))
 					{
 						CheckReturningSupport(Connection);
 					}
@@ -334,10 +334,10 @@ namespace JallaRel.PostgreSql.Entity
 			private void PrepareCursorCommand()
 			{
 				// Iterating backwards keeps indexes valid while removing.
-				for (int num = command.Parameters.Count - 1; num >= 0; num--)
+				for (int i = command.Parameters.Count - 1; i >= 0; i--)
 				{
-					PgSqlParameter pgSqlParameter = (PgSqlParameter)command.Parameters[num];
-					if (pgSqlParameter.PgSqlType == (PgSqlType)1 && returningParameterNames.Contains(pgSqlParameter.ParameterName))
+					PgSqlParameter pgSqlParameter = (PgSqlParameter)command.Parameters[i];
+					if (pgSqlParameter.PgSqlType == PgSqlType.RefCursor && returningParameterNames.Contains(pgSqlParameter.ParameterName))
 					{
 						command.Parameters.Remove(pgSqlParameter);
 					}
@@ -348,8 +348,7 @@ namespace JallaRel.PostgreSql.Entity
 				}
 				// PostgreSQL closes cursors at transaction end, so the transaction must be open
 				// before the call that returns the cursor name; the reader commits it on close.
-				IDbConnection connection = command.Connection;
-				command.Transaction = (DbTransaction)connection.BeginTransaction();
+				command.Transaction = command.Connection.BeginTransaction();
 				object obj = command.ExecuteScalar();
 				// A non-empty string result is taken as the cursor name and the command is
 				// rewritten to fetch all its rows; anything else throws.
