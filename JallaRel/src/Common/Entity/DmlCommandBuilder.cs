@@ -166,9 +166,8 @@ namespace JallaRel.Common.Entity
 
 		protected virtual void AddFunctionParameters(EdmFunction function, DbCommand command)
 		{
-			ReadOnlyMetadataCollection<FunctionParameter> cp = function.Parameters;
 			DbParameterBase param;
-			foreach (FunctionParameter parameter in cp)
+			foreach (FunctionParameter parameter in function.Parameters)
 			{
 				param = this.CreateParameter();
 				param.ParameterName = parameter.Name;

@@ -73,8 +73,7 @@ namespace JallaRel.PostgreSql.Entity
             returningParameterNames.Clear();
             hasRefCursorResult = false;
 
-            ReadOnlyMetadataCollection<FunctionParameter> cp = function.Parameters;
-            foreach (FunctionParameter parameter in cp)
+            foreach (FunctionParameter parameter in function.Parameters)
             {
                 // Create the PgSqlParameter.
                 PgSqlParameter param = (PgSqlParameter) this.CreateParameter();

@@ -244,8 +244,7 @@ namespace JallaRel.PostgreSql.Entity
 			{
 				case PrimitiveTypeKind.Binary:
 					// Maps to bytea.
-					TypeUsage useType1 = TypeUsage.CreateBinaryTypeUsage(StoreTypeNameToStorePrimitiveType["bytea"], false);
-					return useType1;
+					return TypeUsage.CreateBinaryTypeUsage(StoreTypeNameToStorePrimitiveType["bytea"], false);
 
 
 				// Boolean.
@@ -274,8 +273,7 @@ namespace JallaRel.PostgreSql.Entity
 						scale = 0;
 					}
 					// Maps to decimal.
-					TypeUsage useType5 = TypeUsage.CreateDecimalTypeUsage(StoreTypeNameToStorePrimitiveType["decimal"], precision, scale);
-					return useType5;
+					return TypeUsage.CreateDecimalTypeUsage(StoreTypeNameToStorePrimitiveType["decimal"], precision, scale);
 
 
 				case PrimitiveTypeKind.Double:
@@ -386,8 +384,7 @@ namespace JallaRel.PostgreSql.Entity
 		/// </exception>
 		public override ReadOnlyCollection<FacetDescription> GetFacetDescriptions(EdmType edmType)
 		{
-			ReadOnlyCollection<FacetDescription> facets = base.GetFacetDescriptions(edmType);
-			return facets;
+			return base.GetFacetDescriptions(edmType);
 		}
 
 		/// <summary>

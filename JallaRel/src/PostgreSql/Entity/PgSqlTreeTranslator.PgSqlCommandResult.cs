@@ -356,7 +356,7 @@ namespace JallaRel.PostgreSql.Entity
 				{
 					command.Parameters.Clear();
 					command.CommandType = CommandType.Text;
-					command.CommandText = $"FETCH ALL IN \"{(string)obj}\";";
+					command.CommandText = $"FETCH ALL IN \"{obj}\";";
 					return;
 				}
 				command.Transaction.Rollback();
