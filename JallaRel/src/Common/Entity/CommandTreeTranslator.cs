@@ -112,7 +112,10 @@ namespace JallaRel.Common.Entity
 
 		#region Statements
 
-		internal bool CanTrans(SelectStatement select, DbExpressionKind kind)
+		/// <summary>
+		/// Whether the select can take a clause of this kind without being wrapped in a new one.
+		/// </summary>
+		internal bool IsCompatible(SelectStatement select, DbExpressionKind kind)
 		{
 			PgSqlSelectStatement statement = select as PgSqlSelectStatement;
 			LimitOffsetClause limit = statement == null ? null : statement.GetLimitOffset();
@@ -342,7 +345,7 @@ namespace JallaRel.Common.Entity
 		private SelectStatement BeginClause(DbExpression input, string varName, TypeUsage varType, DbExpressionKind kind, out AliasSymbol fromSymbol)
 		{
 			SelectStatement result = VisitAsSqlSelectExpression(input, varName, varType, out fromSymbol);
-			if (!CanTrans(result, kind))
+			if (!IsCompatible(result, kind))
 				result = CreateNewSelectExpression(result, varName, varType, out fromSymbol);
 			_selectStatements.Push(result);
 			_aliasScope.PushScope();
@@ -447,7 +450,7 @@ namespace JallaRel.Common.Entity
 		{
 			AliasSymbol fromSymbol;
 			SelectStatement result = VisitAsSqlSelectExpression(expression.Input.Expression, expression.Input.VariableName, expression.Input.VariableType, out fromSymbol);
-			if (!CanTrans(result, DbExpressionKind.Sort))
+			if (!IsCompatible(result, DbExpressionKind.Sort))
 				result = CreateNewSelectExpression(result, expression.Input.VariableName, expression.Input.VariableType, out fromSymbol);
 			AddSortKeys(result, expression.Input.VariableName, fromSymbol, expression.SortOrder);
 			return result;
@@ -456,7 +459,7 @@ namespace JallaRel.Common.Entity
 		public override ISqlFragment Visit(DbDistinctExpression expression)
 		{
 			SelectStatement result = VisitAsSqlSelectExpression(expression.Argument, true);
-			if (!CanTrans(result, DbExpressionKind.Distinct))
+			if (!IsCompatible(result, DbExpressionKind.Distinct))
 			{
 				AliasSymbol fromSymbol;
 				result = CreateNewSelectExpression(result, "distinct", DbTypeMapper.GetEdmValueTypeUsage(expression.Argument.ResultType), out fromSymbol);

@@ -393,7 +393,7 @@ namespace JallaRel.PostgreSql.Entity
 
             // When the input cannot take the skip directly, it is wrapped in a new select so the
             // offset goes on the outer statement.
-            if (!CanTrans(input, expression.ExpressionKind))
+            if (!IsCompatible(input, expression.ExpressionKind))
             {
                 input = (PgSqlSelectStatement)CreateNewSelectExpression(
                     input,
@@ -426,7 +426,7 @@ namespace JallaRel.PostgreSql.Entity
 
             // When a wrap is needed the inner select is aliased "top" and its columns are exposed
             // through that alias.
-            if (!CanTrans(input, expression.ExpressionKind))
+            if (!IsCompatible(input, expression.ExpressionKind))
             {
                 TypeUsage varType = DbTypeMapper.GetEdmValueTypeUsage(expression.Argument.ResultType);
 

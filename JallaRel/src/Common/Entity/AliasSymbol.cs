@@ -14,9 +14,9 @@ namespace JallaRel.Common.Entity
 	{
 		private Dictionary<string, AliasSymbol> _columns;
 		private string _name;
-		private bool _isRenamed;
+		private bool _needsRename;
 		private string _output;
-		private bool _isJoin;
+		private bool _isExplicit;
 		private TypeUsage _type;
 
 		public AliasSymbol(string name, TypeUsage type)
@@ -78,12 +78,12 @@ namespace JallaRel.Common.Entity
 
 		internal bool NeedsRename()
 		{
-			return _isRenamed;
+			return _needsRename;
 		}
 
 		internal void SetNeedsRename(bool value)
 		{
-			_isRenamed = value;
+			_needsRename = value;
 		}
 
 		public string GetName()
@@ -98,12 +98,12 @@ namespace JallaRel.Common.Entity
 
 		internal bool IsExplicit()
 		{
-			return _isJoin;
+			return _isExplicit;
 		}
 
 		internal void SetExplicit(bool value)
 		{
-			_isJoin = value;
+			_isExplicit = value;
 		}
 
 		internal TypeUsage GetTypeUsage()
