@@ -90,11 +90,6 @@ namespace JallaRel.Common.Entity
 				parameter.Scale = scale;
 		}
 
-		internal static void SetParameterType(DbParameterBase parameter, TypeUsage type)
-		{
-			ConfigureParameter(parameter, type);
-		}
-
 		internal static T GetMetadataProperty<T>(MetadataItem item, string propertyName)
 		{
 			MetadataProperty property;

@@ -47,7 +47,7 @@ namespace JallaRel.PostgreSql.Entity
         {
             PgSqlParameter sqlQueryParameter = new PgSqlParameter();
             sqlQueryParameter.ParameterName = queryParameter.Key;
-            DbTypeMapper.SetParameterType(sqlQueryParameter, queryParameter.Value);
+            DbTypeMapper.ConfigureParameter(sqlQueryParameter, queryParameter.Value);
 
             return sqlQueryParameter;
         }
